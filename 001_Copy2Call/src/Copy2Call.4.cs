@@ -13,8 +13,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Data;
-using Microsoft.WindowsAPICodePack.Taskbar;
-using AriZaksMiniTapi;
 using System.Text.RegularExpressions;
 using System.Media;
 using AsterNET.Manager;

@@ -18,8 +18,6 @@ using System.Runtime.ExceptionServices;
 using System.Security;
 
 
-using AsterNET.ManagerAPI;
-using AsterNET.ManagerAPI.Event;
 using System.Drawing;
 using System.Reflection;
 using System.Dynamic;
@@ -133,8 +131,8 @@ namespace Copy2Call
             toolStrip1.Size = new Size(220, toolStrip1.Height);
             historyFilterPanel.BackColor = SearchStripBlue;
 
-            ReplaceSearchToolStripItems(toolStrip4, toolStripLabel1, tbFilterOutlook2, showSeparator: true);
-            ReplaceSearchToolStripItems(toolStrip1, toolStripLabel2, tbHistoryFilter, showSeparator: false);
+            ReplaceSearchToolStripItems(toolStrip4, toolStripLabel1, tbFilterOutlook2, isOutlook: true);
+            ReplaceSearchToolStripItems(toolStrip1, toolStripLabel2, tbHistoryFilter, isOutlook: false);
 
             // The refresh button becomes an icon-only flat button. Its border colour and
             // background match the strip, so only the hover and press colours show it as a button.
