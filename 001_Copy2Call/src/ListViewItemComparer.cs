@@ -75,6 +75,7 @@ namespace Copy2Call
         [STAThread]
         static void Main(string[] args)
         {
+            MonoAppSettingsShim.Install();
             // Dry-run and migration are checked first and return before relocation, diagnostics,
             // protocol registration or the mutex, so they never show UI and never touch a running
             // instance.

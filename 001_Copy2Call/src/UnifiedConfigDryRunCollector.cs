@@ -510,7 +510,7 @@ namespace Copy2Call
         /// </summary>
         private UnifiedCopy2CallConfig BuildPreviewConfig(List<DryRunSettingDecision> decisions, DryRunRegistryStatus registryStatus)
         {
-            var config = UnifiedCopy2CallConfig.CreateEmpty(enabled: true);
+            var config = UnifiedCopy2CallConfig.CreateEmpty(dryRunPreview: true);
             // MigratedFrom records the source categories considered. The hidden user.config and
             // source defaults entries are added only when those sources were actually located.
             config.Metadata.MigratedFrom.Add("dry-run only");
