@@ -30,6 +30,24 @@ namespace Copy2Call
         private const string HistoryDateFormat = "yyyy-MM-dd HH:mm:ss";
         private const int HistoryFieldCount = 7;
 
+        /// <summary>
+        /// Leaves WS_VISIBLE out while the form is hidden. Mono puts it into the parameters of a
+        /// handle recreated by a ShowInTaskbar change, which would map the hidden tray form.
+        /// </summary>
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                CreateParams createParams = base.CreateParams;
+                if (!Visible)
+                {
+                    createParams.Style &= ~0x10000000;
+                }
+
+                return createParams;
+            }
+        }
+
         private static readonly Color BrandDarkBlue = Color.FromArgb(12, 52, 97);
         private static readonly Color BrandOrange = Color.FromArgb(255, 106, 0);
         private static readonly Color GridActionTextBlue = Color.FromArgb(0, 94, 166);
