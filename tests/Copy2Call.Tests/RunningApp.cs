@@ -208,6 +208,21 @@ namespace Copy2Call.Tests
             return (bool)InvokeStatic(typeof(Copy2Call).Assembly.GetType("Copy2Call.Program"), "SendPipeMessage", new object[] { message });
         }
 
+        /// <summary>
+        /// Waits for a message box of the program (under Mono a form in Application.OpenForms),
+        /// answers it with the given button and returns its text.
+        /// </summary>
+        public static string AnswerMessageBox(DialogResult answer)
+        {
+            Form box = null;
+            WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().FullName.Contains("MessageBox"))) != null, "a message box");
+            FieldInfo textField = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            string text = textField == null ? box.Text : (string)textField.GetValue(box);
+            box.Invoke(new Action(() => box.DialogResult = answer));
+            WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(box), "the message box to close");
+            return text;
+        }
+
         /// <summary>Runs an action on the program's UI thread.</summary>
         public static void Ui(Action action)
         {
