@@ -63,6 +63,10 @@ namespace Copy2Call.Tests
             Stop();
             // The first line of Program.Main.
             MonoAppSettingsShim.Install();
+            // xunit loads a shadow copy of Copy2Call.exe; Mono looks for the user32 stand-in
+            // (libuser32.so, mapped in its .config) beside that copy.
+            string nativeStandIn = Path.Combine(Path.GetDirectoryName(typeof(Copy2Call).Assembly.Location), "libuser32.so");
+            if (!File.Exists(nativeStandIn)) File.Copy(ProcessRun.BuiltFile("libuser32.so"), nativeStandIn);
             string root = UnifiedConfigService.RuntimeRoot;
             Assert.StartsWith(Path.GetTempPath(), root);
             if (Directory.Exists(root)) Directory.Delete(root, true);
@@ -127,10 +131,11 @@ namespace Copy2Call.Tests
         {
             if (Form != null && !Form.IsDisposed)
             {
-                try { Ui(() => Call("RequestApplicationShutdown")); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { }
+                // BeginInvoke: a test that failed with a dialog still open must not hang the run.
+                try { Form.BeginInvoke(new Action(() => Call("RequestApplicationShutdown"))); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { }
             }
 
-            if (uiThread != null) uiThread.Join(15000);
+            Ended(15000);
             uiThread = null;
             Form = null;
         }
@@ -138,9 +143,26 @@ namespace Copy2Call.Tests
         /// <summary>Waits for the program's message loop to end by itself.</summary>
         public static bool WaitForExit(int milliseconds = 15000)
         {
-            bool ended = uiThread == null || uiThread.Join(milliseconds);
+            bool ended = Ended(milliseconds);
             if (ended) { uiThread = null; Form = null; }
             return ended;
+        }
+
+        /// <summary>
+        /// Waits until the message loop has ended or the form is disposed. Under Mono, ExitThread ends
+        /// only the first UI thread's loop; a later one's outlives its closed and disposed form.
+        /// </summary>
+        private static bool Ended(int milliseconds)
+        {
+            Copy2Call form = Form;
+            var watch = Stopwatch.StartNew();
+            while (uiThread != null && uiThread.IsAlive && (form == null || !form.IsDisposed))
+            {
+                if (watch.ElapsedMilliseconds > milliseconds) return false;
+                Thread.Sleep(50);
+            }
+
+            return true;
         }
 
         private static int standInPort;
@@ -162,7 +184,8 @@ namespace Copy2Call.Tests
             standIn.StandardInput.Close();
             standIn.OutputDataReceived += (s, e) => { if (e.Data != null) lock (standInLog) standInLog.Add(e.Data); };
             standIn.BeginOutputReadLine();
-            WaitFor(() => { lock (standInLog) return standInLog.Any(l => l.Contains("listening")); }, "the stand-in exchange");
+            // The port tells this stand-in's line from an earlier one's.
+            WaitFor(() => { lock (standInLog) return standInLog.Any(l => l.Contains("listening on 127.0.0.1:" + standInPort + ",")); }, "the stand-in exchange");
         }
 
         private static int FreePort()
@@ -221,6 +244,25 @@ namespace Copy2Call.Tests
             box.Invoke(new Action(() => box.DialogResult = answer));
             WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(box), "the message box to close");
             return text;
+        }
+
+        /// <summary>
+        /// Records from now on each balloon the tray icon shows, as "title: text"; under Mono a
+        /// balloon is a window in Application.OpenForms while it is shown.
+        /// </summary>
+        public static List<string> RecordBalloons()
+        {
+            var shown = new List<string>();
+            NotifyIcon tray = Get<NotifyIcon>("astTrayNotify");
+            Ui(() => tray.BalloonTipShown += (s, e) =>
+            {
+                foreach (Form balloon in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").ToList())
+                {
+                    object title = balloon.GetType().GetProperty("Title", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(balloon, null);
+                    lock (shown) shown.Add(title + ": " + balloon.Text);
+                }
+            });
+            return shown;
         }
 
         /// <summary>Runs an action on the program's UI thread.</summary>
