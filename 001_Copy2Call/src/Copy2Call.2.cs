@@ -74,6 +74,9 @@ namespace Copy2Call
         {
             ManagerConnection oldConnection = AstCon;
             AstCon = null;
+            // The flag and the tray icon told of the dropped link; the new one reports its own login.
+            isAsteriskConnected = false;
+            UpdateTrayIconState(false);
             if (oldConnection != null)
             {
                 try

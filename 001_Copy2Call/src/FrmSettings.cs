@@ -2982,6 +2982,8 @@ namespace Copy2Call
 
             if (!PrepareSettingsForSave(uiUsedAccounts, shouldPreserveSavedAccounts))
             {
+                // Save's designer DialogResult would close the dialog; it stays open to be corrected.
+                DialogResult = DialogResult.None;
                 saveResult = "prepare-failed";
                 SettingsSaveTrace.End(currentSettingsSaveTrace, saveResult);
                 currentSettingsSaveTrace = null;

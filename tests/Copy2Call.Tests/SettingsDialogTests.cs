@@ -1,0 +1,188 @@
+/*
+ * The settings dialog, opened by the main window's settings button: each tab's edits are saved to
+ * Copy2Call.settings.json (the AMI password to the protected store only), and after OK the program
+ * logs in to the exchange again with what was saved.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Copy2Call.Properties;
+using Xunit;
+
+namespace Copy2Call.Tests
+{
+    [Collection("Copy2Call runtime folder")]
+    public class SettingsDialogTests
+    {
+        /// <summary>Each test changes the settings, so each begins with a program of its own.</summary>
+        private static void StartFresh()
+        {
+            RunningApp.Stop();
+            RunningApp.Start();
+        }
+
+        private static string Json()
+        {
+            return File.ReadAllText(UnifiedConfigService.ConfigPath);
+        }
+
+        private static int LoginCount()
+        {
+            return RunningApp.StandInLog().Count(l => l.Contains("action Login"));
+        }
+
+        private static T Field<T>(FrmSettings dialog, string name)
+        {
+            return (T)typeof(FrmSettings).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+        }
+
+        /// <summary>Clicks the main window's settings button and waits for the modal dialog.</summary>
+        private static FrmSettings OpenSettings()
+        {
+            RunningApp.Form.BeginInvoke(new Action(() => RunningApp.Call("BtnSettings_Click", null, EventArgs.Empty)));
+            FrmSettings dialog = null;
+            RunningApp.WaitFor(() => (dialog = Application.OpenForms.OfType<FrmSettings>().FirstOrDefault(f => f.IsHandleCreated)) != null && dialog.Visible, "the settings dialog");
+            return dialog;
+        }
+
+        /// <summary>Makes the edits on the dialog's thread and clicks Save, which may show a box and so is posted.</summary>
+        private static void EditAndSave(FrmSettings dialog, Action edit)
+        {
+            dialog.Invoke(edit);
+            dialog.BeginInvoke(new Action(() => Field<Button>(dialog, "btnSave").PerformClick()));
+        }
+
+        /// <summary>Enters the AMI password box and confirms the change the program asks about.</summary>
+        private static void BeginPasswordChange(FrmSettings dialog)
+        {
+            dialog.BeginInvoke(new Action(() => typeof(FrmSettings).GetMethod("TxtAsteriskPassword_Enter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { null, EventArgs.Empty })));
+            Assert.Contains("change the AMI password", RunningApp.AnswerMessageBox(DialogResult.OK));
+            RunningApp.WaitFor(() => Field<bool>(dialog, "asteriskPasswordChangeEnabled"), "the password box to open for editing");
+        }
+
+        private static void WaitForReconnect(int loginsBefore, string title)
+        {
+            RunningApp.WaitFor(() => LoginCount() > loginsBefore, "a new Login at the exchange");
+            RunningApp.WaitFor(() => RunningApp.Form.Text.EndsWith(title), "the title to end with " + title);
+        }
+
+        [Fact]
+        public void CrmTabSavesUrlStartOnCallSearchAndHistoryToTheJsonAndLogsInAgain()
+        {
+            StartFresh();
+            int logins = LoginCount();
+            FrmSettings dialog = OpenSettings();
+
+            EditAndSave(dialog, () =>
+            {
+                Field<TextBox>(dialog, "txtCRMURL").Text = "http://127.0.0.1/crm/?phone=";
+                Field<CheckBox>(dialog, "chkEnCRM").Checked = true;
+                Field<CheckBox>(dialog, "cbSearchPhone").Checked = true;
+                Field<TextBox>(dialog, "txtHistoryItems").Text = "250";
+            });
+
+            WaitForReconnect(logins, "Connected to: 127.0.0.1 Ext:101");
+            string json = Json();
+            Assert.Contains("\"Url\":\"http://127.0.0.1/crm/?phone=\"", json);
+            Assert.Contains("\"StartOnCall\":true", json);
+            Assert.Contains("\"SearchPhones\":true", json);
+            Assert.Contains("\"MaxItems\":250", json);
+        }
+
+        [Fact]
+        public void OutlookTabSavesTheContactFieldsAndAutoRefreshToTheJson()
+        {
+            StartFresh();
+            FrmSettings dialog = OpenSettings();
+
+            EditAndSave(dialog, () =>
+            {
+                Field<CheckBox>(dialog, "cbCompany").Checked = true;
+                Field<CheckBox>(dialog, "cbEmail").Checked = false;
+                Field<CheckBox>(dialog, "cbOutlookAuto").Checked = false;
+                Field<TextBox>(dialog, "tbOLRefreshTime").Text = "45";
+            });
+
+            RunningApp.WaitFor(() => dialog.IsDisposed, "the settings dialog to close");
+            Assert.Contains("\"CompanyName\":true,\"Email\":false},\"AutoRefresh\":{\"Enabled\":false,\"Minutes\":45}", Json());
+        }
+
+        [Fact]
+        public void OutlookTabWithNoDetailFieldTickedSavesTheDefaultFields()
+        {
+            RunningApp.Start(() =>
+            {
+                Settings.Default.showFullName = false;
+                Settings.Default.showCompanyName = true;
+                Settings.Default.Save();
+            });
+            FrmSettings dialog = OpenSettings();
+
+            EditAndSave(dialog, () =>
+            {
+                foreach (string box in new[] { "cbNickName", "cbMobilePhone", "cbHomePhone", "cbHomePhone2", "cbWorkPhone", "cbWorkPhone2", "cbOtherPhone", "cbPrimaryPhone", "cbCompanyPhone", "cbCompany", "cbEmail" })
+                {
+                    Field<CheckBox>(dialog, box).Checked = false;
+                }
+            });
+
+            RunningApp.WaitFor(() => dialog.IsDisposed, "the settings dialog to close");
+            Assert.Contains("\"Fields\":{\"FullName\":true,\"Nickname\":true,\"MobilePhone\":true,\"HomePhone\":true,\"HomePhone2\":false,\"WorkPhone\":true,\"WorkPhone2\":false,"
+                + "\"OtherPhone\":false,\"PrimaryPhone\":false,\"CompanyMainPhone\":false,\"CompanyName\":false,\"Email\":true}", Json());
+        }
+
+        [Fact]
+        public void AsteriskTabSavesHostAndExtensionsToTheJsonAndThePasswordToTheStoreThatTheNextLoginUses()
+        {
+            StartFresh();
+            int logins = LoginCount();
+            FrmSettings dialog = OpenSettings();
+
+            BeginPasswordChange(dialog);
+            EditAndSave(dialog, () =>
+            {
+                Field<CheckBox>(dialog, "chkUseLocalAsteriskHost").Checked = true;
+                Field<TextBox>(dialog, "txtAsteriskHost").Text = "localhost";
+                Field<CheckBox>(dialog, "chkEnExt").Checked = true;
+                Field<TextBox>(dialog, "txtExt2").Text = "102";
+                Field<TextBox>(dialog, "txtAsteriskPassword").Text = "typed-new-secret";
+            });
+
+            // The exchange knows only the old secret, so the login with the new one is refused.
+            WaitForReconnect(logins, "Disconnected, reconnecting to localhost...");
+            Assert.False(RunningApp.Get<bool>("isAsteriskConnected"));
+            Assert.Same(RunningApp.Call("GetResourceIcon", "Copy2CallTrayInactive"), RunningApp.Get<NotifyIcon>("astTrayNotify").Icon);
+            string json = Json();
+            Assert.Contains("\"Host\":\"localhost\",\"HostSourceMode\":\"Local\"", json);
+            Assert.Contains("\"UseSettingsExtensions\":true,\"SourceMode\":\"Local\",\"Values\":[\"101\",\"102\",\"\",\"\"]", json);
+            Assert.DoesNotContain("typed-new-secret", json);
+            string stored;
+            Assert.True(AsteriskSecretStore.TryReadPassword(out stored));
+            Assert.Equal("typed-new-secret", stored);
+        }
+
+        [Fact]
+        public void ABlankNewAmiPasswordIsRefusedAndNothingIsSaved()
+        {
+            StartFresh();
+            string secret;
+            AsteriskSecretStore.TryReadPassword(out secret);
+            FrmSettings dialog = OpenSettings();
+
+            BeginPasswordChange(dialog);
+            EditAndSave(dialog, () => Field<TextBox>(dialog, "txtExt2").Text = "102");
+
+            Assert.Contains("AMI password was not changed", RunningApp.AnswerMessageBox(DialogResult.OK));
+            RunningApp.WaitFor(() => Field<object>(dialog, "currentSettingsSaveTrace") == null, "the save handler to end");
+            // The refused save leaves the dialog unanswered; Mono then closes it as cancelled.
+            Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+            RunningApp.WaitFor(() => dialog.IsDisposed, "the settings dialog to close");
+            Assert.Contains("\"Values\":[\"101\",\"\",\"\",\"\"]", Json());
+            string stored;
+            Assert.True(AsteriskSecretStore.TryReadPassword(out stored));
+            Assert.Equal(secret, stored);
+        }
+    }
+}
