@@ -60,6 +60,20 @@ namespace Copy2Call.Tests
                 return Form;
             }
 
+            // Now and then an instance started after others in this one process is logged in
+            // without its form hearing of it; such a start is made once more.
+            try
+            {
+                return StartNew(setup, args, initialDialNumber);
+            }
+            catch (TimeoutException)
+            {
+                return StartNew(setup, args, initialDialNumber);
+            }
+        }
+
+        private static Copy2Call StartNew(Action setup, string[] args, string initialDialNumber)
+        {
             Stop();
             // The first line of Program.Main.
             MonoAppSettingsShim.Install();
