@@ -25,7 +25,7 @@ namespace Copy2Call.Tests
             {
                 RunningApp.Control("outcome " + call[0]);
                 RunningApp.SendPipeMessage(call[1]);
-                RunningApp.WaitFor(() => History(call[1]).Any(), "the history entry of " + call[1]);
+                RunningApp.WaitFor(() => RunningApp.History(call[1]).Any(), "the history entry of " + call[1]);
             }
 
             Assert.Equal(new[] { "5550203 Out True", "5550202 Out False", "5550201 Out False" }, Entries("555020"));
@@ -37,9 +37,9 @@ namespace Copy2Call.Tests
             RunningApp.Start();
 
             RunningApp.Control("incoming 101 5559876 Alice answered");
-            RunningApp.WaitFor(() => History("5559876").Any(), "the answered call's entry");
+            RunningApp.WaitFor(() => RunningApp.History("5559876").Any(), "the answered call's entry");
             RunningApp.Control("incoming 101 5559877 Bob missed");
-            RunningApp.WaitFor(() => History("5559877").Any(), "the missed call's entry");
+            RunningApp.WaitFor(() => RunningApp.History("5559877").Any(), "the missed call's entry");
 
             Assert.Equal(new[] { "5559877 In False Bob", "5559876 In True Alice" }, Entries("555987"));
         }
@@ -66,7 +66,7 @@ namespace Copy2Call.Tests
                 RunningApp.Control("incoming 101 5559870 Office missed");
                 RunningApp.Control("incoming 101 5559876 Alice answered");
 
-                RunningApp.WaitFor(() => Shown(balloons, "Incoming Call: Incoming call from 5559876"), "the incoming call balloon");
+                RunningApp.WaitFor(() => RunningApp.Shown(balloons, "Incoming Call: Incoming call from 5559876"), "the incoming call balloon");
                 string launched = Path.Combine(crm, "launched.txt");
                 RunningApp.WaitFor(() => File.Exists(launched) && File.ReadAllText(launched) == "5559876\n", "the CRM launch");
             }
@@ -85,10 +85,10 @@ namespace Copy2Call.Tests
             RunningApp.Control("incoming 102 5550301 Carol missed");
             RunningApp.Control("incoming 101 5550302 Dave missed");
 
-            RunningApp.WaitFor(() => History("5550302").Any(), "the entry of the call to this extension");
-            Assert.Empty(History("5550301"));
-            Assert.True(Shown(balloons, "5550302"));
-            Assert.False(Shown(balloons, "5550301"));
+            RunningApp.WaitFor(() => RunningApp.History("5550302").Any(), "the entry of the call to this extension");
+            Assert.Empty(RunningApp.History("5550301"));
+            Assert.True(RunningApp.Shown(balloons, "5550302"));
+            Assert.False(RunningApp.Shown(balloons, "5550301"));
         }
 
         [Fact]
@@ -115,18 +115,6 @@ namespace Copy2Call.Tests
             lock (states) return states.FirstOrDefault(s => s.Contains(text));
         }
 
-        private static bool Shown(List<string> balloons, string text)
-        {
-            lock (balloons) return balloons.Any(b => b.Contains(text));
-        }
-
-        /// <summary>The history entries of a number, newest first.</summary>
-        private static HistoryDirectoryEntry[] History(string number)
-        {
-            HistoryDirectoryEntry[] entries = null;
-            RunningApp.Ui(() => entries = RunningApp.Get<List<HistoryDirectoryEntry>>("LocalHistory").Where(h => h.PhoneNum == number).ToArray());
-            return entries;
-        }
 
         /// <summary>"number type answered name" of the entries whose number starts so, newest first.</summary>
         private static string[] Entries(string numberStart)

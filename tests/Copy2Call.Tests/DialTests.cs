@@ -46,7 +46,7 @@ namespace Copy2Call.Tests
             RunningApp.Start(initialDialNumber: "5550111");
 
             Assert.Contains("Channel=SIP/" + RunningApp.Extension + ",", RunningApp.WaitForOriginate("5550111"));
-            RunningApp.WaitFor(() => History("5550111").Length == 1, "the history entry of the call");
+            RunningApp.WaitFor(() => RunningApp.History("5550111").Length == 1, "the history entry of the call");
             Assert.Single(RunningApp.StandInLog(), l => l.Contains("action Originate") && l.Contains("Exten=5550111,"));
         }
 
@@ -93,7 +93,7 @@ namespace Copy2Call.Tests
 
             RunningApp.SendPipeMessage("12");
 
-            RunningApp.WaitFor(() => Shown(balloons, "Not a valid phone number"), "the invalid number balloon");
+            RunningApp.WaitFor(() => RunningApp.Shown(balloons, "Not a valid phone number"), "the invalid number balloon");
             RunningApp.SendPipeMessage("5550155");
             RunningApp.WaitForOriginate("5550155");
             Assert.DoesNotContain(RunningApp.StandInLog(), l => l.Contains("action Originate") && l.Contains("Exten=12,"));
@@ -109,22 +109,10 @@ namespace Copy2Call.Tests
 
             CopyTwice("5550166");
 
-            RunningApp.WaitFor(() => Shown(balloons, "Asterisk is not connected"), "the not connected balloon");
-            Assert.Empty(History("5550166"));
+            RunningApp.WaitFor(() => RunningApp.Shown(balloons, "Asterisk is not connected"), "the not connected balloon");
+            Assert.Empty(RunningApp.History("5550166"));
         }
 
-        private static bool Shown(List<string> balloons, string text)
-        {
-            lock (balloons) return balloons.Any(b => b.Contains(text));
-        }
-
-        /// <summary>The history entries of a number, newest first.</summary>
-        private static HistoryDirectoryEntry[] History(string number)
-        {
-            HistoryDirectoryEntry[] entries = null;
-            RunningApp.Ui(() => entries = RunningApp.Get<List<HistoryDirectoryEntry>>("LocalHistory").Where(h => h.PhoneNum == number).ToArray());
-            return entries;
-        }
 
         /// <summary>
         /// Ctrl+C twice as the key hook reports it, the application copying the text on the first

@@ -279,6 +279,20 @@ namespace Copy2Call.Tests
             return shown;
         }
 
+        /// <summary>True when a recorded balloon holds the text.</summary>
+        public static bool Shown(List<string> balloons, string text)
+        {
+            lock (balloons) return balloons.Any(b => b.Contains(text));
+        }
+
+        /// <summary>The history entries of a number, newest first.</summary>
+        public static HistoryDirectoryEntry[] History(string number)
+        {
+            HistoryDirectoryEntry[] entries = null;
+            Ui(() => entries = Get<List<HistoryDirectoryEntry>>("LocalHistory").Where(h => h.PhoneNum == number).ToArray());
+            return entries;
+        }
+
         /// <summary>Runs an action on the program's UI thread.</summary>
         public static void Ui(Action action)
         {
