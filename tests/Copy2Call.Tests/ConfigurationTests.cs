@@ -24,9 +24,11 @@ namespace Copy2Call.Tests
             get { return UnifiedConfigService.RuntimeRoot; }
         }
 
-        /// <summary>Empties the runtime folder (only ever under the temporary test HOME) and every cache over it.</summary>
+        /// <summary>Stops the program, empties the runtime folder (only ever under the temporary test HOME) and every cache over it.</summary>
         private static void StartClean()
         {
+            // A program left running by an earlier test would read and write the same folder.
+            RunningApp.Stop();
             Assert.StartsWith(Path.GetTempPath(), Root);
             if (Directory.Exists(Root)) Directory.Delete(Root, true);
             foreach (string name in EnvironmentNames) Environment.SetEnvironmentVariable(name, null);

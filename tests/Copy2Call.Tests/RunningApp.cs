@@ -1,7 +1,7 @@
 /*
  * Test helper: the main program as Program.Main starts it, in this process, against the stand-in
- * exchange (stubs/AsteriskStandIn) on a free loopback port. One instance at a time: a test that
- * ends the program leaves the next Start to begin a new one. Tests that use it sit in the
+ * exchange (stubs/AsteriskStandIn) on a free loopback port. One instance at a time: each Start
+ * stops the running one and begins anew. Tests that use it sit in the
  * "Copy2Call runtime folder" collection, and test parallelization is off, so nothing else touches
  * the runtime folder, the environment or Properties.Settings while it runs.
  */
@@ -49,17 +49,12 @@ namespace Copy2Call.Tests
         public static Copy2Call Form { get; private set; }
 
         /// <summary>
-        /// Starts the stand-in exchange (once) and the program (when it is not running), and
-        /// waits until the program is logged in. Before a new start, the runtime folder is emptied
+        /// Stops a running instance, starts the stand-in exchange and a new instance of the program,
+        /// and waits until the program is logged in. Before the start, the runtime folder is emptied
         /// and the given setup runs on the fresh configuration.
         /// </summary>
         public static Copy2Call Start(Action setup = null, string[] args = null, string initialDialNumber = null)
         {
-            if (setup == null && args == null && initialDialNumber == null && Form != null && !Form.IsDisposed && Get<bool>("isAsteriskConnected"))
-            {
-                return Form;
-            }
-
             // Now and then an instance started after others in this one process is logged in
             // without its form hearing of it; such a start is made once more.
             try
@@ -129,6 +124,10 @@ namespace Copy2Call.Tests
                     started.Set();
                 }
 
+                // Under Mono, ExitThread posts its quit message to the first UI thread only; one
+                // posted to a window of this thread ends this loop as well.
+                IntPtr quitTarget = new Control().Handle;
+                context.ThreadExit += (s, e) => PostQuit(quitTarget);
                 Application.Run(context);
             });
             uiThread.SetApartmentState(ApartmentState.STA);
@@ -189,6 +188,7 @@ namespace Copy2Call.Tests
         private static void StartStandIn(string secret)
         {
             StopStandIn();
+            lock (standInLog) standInLog.Clear();
             standInPort = FreePort();
             controlPort = FreePort();
             var psi = new ProcessStartInfo("mono", "\"" + ProcessRun.BuiltFile("AsteriskStandIn.exe") + "\" --user copy2call --secret " + secret
@@ -314,6 +314,15 @@ namespace Copy2Call.Tests
         public static T Get<T>(string field)
         {
             return (T)typeof(Copy2Call).GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(Form);
+        }
+
+        /// <summary>Posts WM_QUIT to a window, which ends the message loop of the window's thread (Mono only).</summary>
+        private static void PostQuit(IntPtr window)
+        {
+            Assembly forms = typeof(Control).Assembly;
+            Type message = forms.GetType("System.Windows.Forms.Msg");
+            MethodInfo post = forms.GetType("System.Windows.Forms.XplatUI")?.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic, null, new[] { typeof(IntPtr), message, typeof(IntPtr), typeof(IntPtr) }, null);
+            post?.Invoke(null, new[] { window, Enum.ToObject(message, 0x0012), IntPtr.Zero, IntPtr.Zero });
         }
 
         public static object InvokeStatic(Type type, string method, object[] args)
