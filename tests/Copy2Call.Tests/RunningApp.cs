@@ -316,6 +316,21 @@ namespace Copy2Call.Tests
             return (T)typeof(Copy2Call).GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(Form);
         }
 
+        /// <summary>An instance field, of any visibility, of one of the program's windows.</summary>
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        /// <summary>Clicks the main window's settings button and waits for the modal dialog.</summary>
+        public static FrmSettings OpenSettings()
+        {
+            Form.BeginInvoke(new Action(() => Call("BtnSettings_Click", null, EventArgs.Empty)));
+            FrmSettings dialog = null;
+            WaitFor(() => (dialog = Application.OpenForms.OfType<FrmSettings>().FirstOrDefault(f => f.IsHandleCreated)) != null && dialog.Visible, "the settings dialog");
+            return dialog;
+        }
+
         /// <summary>Posts WM_QUIT to a window, which ends the message loop of the window's thread (Mono only).</summary>
         private static void PostQuit(IntPtr window)
         {

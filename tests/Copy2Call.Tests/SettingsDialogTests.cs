@@ -16,13 +16,6 @@ namespace Copy2Call.Tests
     [Collection("Copy2Call runtime folder")]
     public class SettingsDialogTests
     {
-        /// <summary>Each test changes the settings, so each begins with a program of its own.</summary>
-        private static void StartFresh()
-        {
-            RunningApp.Stop();
-            RunningApp.Start();
-        }
-
         private static string Json()
         {
             return File.ReadAllText(UnifiedConfigService.ConfigPath);
@@ -33,25 +26,11 @@ namespace Copy2Call.Tests
             return RunningApp.StandInLog().Count(l => l.Contains("action Login"));
         }
 
-        private static T Field<T>(FrmSettings dialog, string name)
-        {
-            return (T)typeof(FrmSettings).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-        }
-
-        /// <summary>Clicks the main window's settings button and waits for the modal dialog.</summary>
-        private static FrmSettings OpenSettings()
-        {
-            RunningApp.Form.BeginInvoke(new Action(() => RunningApp.Call("BtnSettings_Click", null, EventArgs.Empty)));
-            FrmSettings dialog = null;
-            RunningApp.WaitFor(() => (dialog = Application.OpenForms.OfType<FrmSettings>().FirstOrDefault(f => f.IsHandleCreated)) != null && dialog.Visible, "the settings dialog");
-            return dialog;
-        }
-
         /// <summary>Makes the edits on the dialog's thread and clicks Save, which may show a box and so is posted.</summary>
         private static void EditAndSave(FrmSettings dialog, Action edit)
         {
             dialog.Invoke(edit);
-            dialog.BeginInvoke(new Action(() => Field<Button>(dialog, "btnSave").PerformClick()));
+            dialog.BeginInvoke(new Action(() => RunningApp.Field<Button>(dialog, "btnSave").PerformClick()));
         }
 
         /// <summary>Enters the AMI password box and confirms the change the program asks about.</summary>
@@ -59,7 +38,7 @@ namespace Copy2Call.Tests
         {
             dialog.BeginInvoke(new Action(() => typeof(FrmSettings).GetMethod("TxtAsteriskPassword_Enter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { null, EventArgs.Empty })));
             Assert.Contains("change the AMI password", RunningApp.AnswerMessageBox(DialogResult.OK));
-            RunningApp.WaitFor(() => Field<bool>(dialog, "asteriskPasswordChangeEnabled"), "the password box to open for editing");
+            RunningApp.WaitFor(() => RunningApp.Field<bool>(dialog, "asteriskPasswordChangeEnabled"), "the password box to open for editing");
         }
 
         private static void WaitForReconnect(int loginsBefore, string title)
@@ -71,16 +50,16 @@ namespace Copy2Call.Tests
         [Fact]
         public void CrmTabSavesUrlStartOnCallSearchAndHistoryToTheJsonAndLogsInAgain()
         {
-            StartFresh();
+            RunningApp.Start();
             int logins = LoginCount();
-            FrmSettings dialog = OpenSettings();
+            FrmSettings dialog = RunningApp.OpenSettings();
 
             EditAndSave(dialog, () =>
             {
-                Field<TextBox>(dialog, "txtCRMURL").Text = "http://127.0.0.1/crm/?phone=";
-                Field<CheckBox>(dialog, "chkEnCRM").Checked = true;
-                Field<CheckBox>(dialog, "cbSearchPhone").Checked = true;
-                Field<TextBox>(dialog, "txtHistoryItems").Text = "250";
+                RunningApp.Field<TextBox>(dialog, "txtCRMURL").Text = "http://127.0.0.1/crm/?phone=";
+                RunningApp.Field<CheckBox>(dialog, "chkEnCRM").Checked = true;
+                RunningApp.Field<CheckBox>(dialog, "cbSearchPhone").Checked = true;
+                RunningApp.Field<TextBox>(dialog, "txtHistoryItems").Text = "250";
             });
 
             WaitForReconnect(logins, "Connected to: 127.0.0.1 Ext:101");
@@ -94,15 +73,15 @@ namespace Copy2Call.Tests
         [Fact]
         public void OutlookTabSavesTheContactFieldsAndAutoRefreshToTheJson()
         {
-            StartFresh();
-            FrmSettings dialog = OpenSettings();
+            RunningApp.Start();
+            FrmSettings dialog = RunningApp.OpenSettings();
 
             EditAndSave(dialog, () =>
             {
-                Field<CheckBox>(dialog, "cbCompany").Checked = true;
-                Field<CheckBox>(dialog, "cbEmail").Checked = false;
-                Field<CheckBox>(dialog, "cbOutlookAuto").Checked = false;
-                Field<TextBox>(dialog, "tbOLRefreshTime").Text = "45";
+                RunningApp.Field<CheckBox>(dialog, "cbCompany").Checked = true;
+                RunningApp.Field<CheckBox>(dialog, "cbEmail").Checked = false;
+                RunningApp.Field<CheckBox>(dialog, "cbOutlookAuto").Checked = false;
+                RunningApp.Field<TextBox>(dialog, "tbOLRefreshTime").Text = "45";
             });
 
             RunningApp.WaitFor(() => dialog.IsDisposed, "the settings dialog to close");
@@ -118,13 +97,13 @@ namespace Copy2Call.Tests
                 Settings.Default.showCompanyName = true;
                 Settings.Default.Save();
             });
-            FrmSettings dialog = OpenSettings();
+            FrmSettings dialog = RunningApp.OpenSettings();
 
             EditAndSave(dialog, () =>
             {
                 foreach (string box in new[] { "cbNickName", "cbMobilePhone", "cbHomePhone", "cbHomePhone2", "cbWorkPhone", "cbWorkPhone2", "cbOtherPhone", "cbPrimaryPhone", "cbCompanyPhone", "cbCompany", "cbEmail" })
                 {
-                    Field<CheckBox>(dialog, box).Checked = false;
+                    RunningApp.Field<CheckBox>(dialog, box).Checked = false;
                 }
             });
 
@@ -136,18 +115,18 @@ namespace Copy2Call.Tests
         [Fact]
         public void AsteriskTabSavesHostAndExtensionsToTheJsonAndThePasswordToTheStoreThatTheNextLoginUses()
         {
-            StartFresh();
+            RunningApp.Start();
             int logins = LoginCount();
-            FrmSettings dialog = OpenSettings();
+            FrmSettings dialog = RunningApp.OpenSettings();
 
             BeginPasswordChange(dialog);
             EditAndSave(dialog, () =>
             {
-                Field<CheckBox>(dialog, "chkUseLocalAsteriskHost").Checked = true;
-                Field<TextBox>(dialog, "txtAsteriskHost").Text = "localhost";
-                Field<CheckBox>(dialog, "chkEnExt").Checked = true;
-                Field<TextBox>(dialog, "txtExt2").Text = "102";
-                Field<TextBox>(dialog, "txtAsteriskPassword").Text = "typed-new-secret";
+                RunningApp.Field<CheckBox>(dialog, "chkUseLocalAsteriskHost").Checked = true;
+                RunningApp.Field<TextBox>(dialog, "txtAsteriskHost").Text = "localhost";
+                RunningApp.Field<CheckBox>(dialog, "chkEnExt").Checked = true;
+                RunningApp.Field<TextBox>(dialog, "txtExt2").Text = "102";
+                RunningApp.Field<TextBox>(dialog, "txtAsteriskPassword").Text = "typed-new-secret";
             });
 
             // The exchange knows only the old secret, so the login with the new one is refused.
@@ -166,16 +145,16 @@ namespace Copy2Call.Tests
         [Fact]
         public void ABlankNewAmiPasswordIsRefusedAndNothingIsSaved()
         {
-            StartFresh();
+            RunningApp.Start();
             string secret;
             AsteriskSecretStore.TryReadPassword(out secret);
-            FrmSettings dialog = OpenSettings();
+            FrmSettings dialog = RunningApp.OpenSettings();
 
             BeginPasswordChange(dialog);
-            EditAndSave(dialog, () => Field<TextBox>(dialog, "txtExt2").Text = "102");
+            EditAndSave(dialog, () => RunningApp.Field<TextBox>(dialog, "txtExt2").Text = "102");
 
             Assert.Contains("AMI password was not changed", RunningApp.AnswerMessageBox(DialogResult.OK));
-            RunningApp.WaitFor(() => Field<object>(dialog, "currentSettingsSaveTrace") == null, "the save handler to end");
+            RunningApp.WaitFor(() => RunningApp.Field<object>(dialog, "currentSettingsSaveTrace") == null, "the save handler to end");
             // The refused save leaves the dialog unanswered; Mono then closes it as cancelled.
             Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
             RunningApp.WaitFor(() => dialog.IsDisposed, "the settings dialog to close");

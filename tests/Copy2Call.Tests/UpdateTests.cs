@@ -46,17 +46,9 @@ namespace Copy2Call.Tests
             RunningApp.WaitFor(() => UnifiedConfigService.LoadUpdateSettings().LastAutoCheckUtc != null, "the automatic update check");
         }
 
-        private static FrmSettings OpenSettings()
-        {
-            RunningApp.Form.BeginInvoke(new Action(() => RunningApp.Call("BtnSettings_Click", null, EventArgs.Empty)));
-            FrmSettings dialog = null;
-            RunningApp.WaitFor(() => (dialog = Application.OpenForms.OfType<FrmSettings>().FirstOrDefault(f => f.IsHandleCreated)) != null && dialog.Visible, "the settings dialog");
-            return dialog;
-        }
-
         private static void Click(Form form, string button)
         {
-            form.BeginInvoke(new Action(() => ((Button)form.GetType().GetField(button, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick()));
+            form.BeginInvoke(new Action(() => RunningApp.Field<Button>(form, button).PerformClick()));
         }
 
         private static void Close(FrmSettings dialog)
@@ -68,7 +60,7 @@ namespace Copy2Call.Tests
         /// <summary>Clicks FULL UPDATE, which closes the settings dialog and starts the check, and answers the program's box.</summary>
         private static string ManualCheck()
         {
-            FrmSettings dialog = OpenSettings();
+            FrmSettings dialog = RunningApp.OpenSettings();
             Click(dialog, "btnFullUpdate");
             string text = RunningApp.AnswerMessageBox(DialogResult.Yes);
             RunningApp.WaitFor(() => dialog.IsDisposed, "the settings dialog to close");
@@ -120,7 +112,7 @@ namespace Copy2Call.Tests
         public void UpdatePathKeepsAnEditedSourceInTheJsonOnOkAndNotOnCancel()
         {
             StartWithSource();
-            FrmSettings settings = OpenSettings();
+            FrmSettings settings = RunningApp.OpenSettings();
             try
             {
                 EditFirstSource(settings, source + "-ok", "ok-password", "btnOk");
@@ -154,7 +146,7 @@ namespace Copy2Call.Tests
             RunningApp.WaitFor(() => (paths = Application.OpenForms.OfType<UpdatePathsForm>().FirstOrDefault()) != null && paths.Visible, "the update paths dialog");
             paths.Invoke(new Action(() =>
             {
-                DataGridView grid = (DataGridView)paths.GetType().GetField("gridSources", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(paths);
+                DataGridView grid = RunningApp.Field<DataGridView>(paths, "gridSources");
                 grid.Rows[0].Cells["colPath"].Value = path;
                 grid.Rows[0].Cells["colPassword"].Value = password;
             }));

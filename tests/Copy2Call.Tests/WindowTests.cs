@@ -55,11 +55,6 @@ namespace Copy2Call.Tests
             RunningApp.Ui(() => RunningApp.Get<Button>(button).PerformClick());
         }
 
-        private static T Member<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, AnyMember).GetValue(owner);
-        }
-
         private static List<string> Column(string grid, string column)
         {
             var values = new List<string>();
@@ -67,13 +62,19 @@ namespace Copy2Call.Tests
             return values;
         }
 
-        /// <summary>Outlook contacts on, one used account, and the contacts.dat cache the program reads at start.</summary>
-        private static void WithContactsCache()
+        /// <summary>Outlook contacts on, with one used account.</summary>
+        private static void WithOutlookAccount()
         {
             Settings.Default.useOutlook = true;
             Settings.Default.outlookUseOutlookSourceMode = "Local";
             Settings.Default.usedAccounts.Add("user@example.com");
             Settings.Default.Save();
+        }
+
+        /// <summary>Outlook contacts on, one used account, and the contacts.dat cache the program reads at start.</summary>
+        private static void WithContactsCache()
+        {
+            WithOutlookAccount();
             var contacts = new List<OutlookDirectoryEntry>
             {
                 new OutlookDirectoryEntry { FullName = "Alice Archer", MobileTelephoneNumber = "555-0101", Email = "alice@example.com" },
@@ -192,10 +193,7 @@ namespace Copy2Call.Tests
             {
                 Copy2Call form = RunningApp.Start(() =>
                 {
-                    Settings.Default.useOutlook = true;
-                    Settings.Default.outlookUseOutlookSourceMode = "Local";
-                    Settings.Default.usedAccounts.Add("user@example.com");
-                    Settings.Default.Save();
+                    WithOutlookAccount();
                     Registry.CurrentUser.CreateSubKey(profiles + @"\Outlook").Dispose();
                 }, args: new[] { "-d", "2" });
 
@@ -340,19 +338,16 @@ namespace Copy2Call.Tests
             return window;
         }
 
-        /// <summary>Opens the settings dialog from the shown main window.</summary>
         private static FrmSettings OpenSettings()
         {
-            RunningApp.Start(() => { });
-            ClickTray();
-            RunningApp.Form.BeginInvoke(new Action(() => RunningApp.Get<Button>("btnSettingsOld").PerformClick()));
-            return WaitForWindow<FrmSettings>();
+            RunningApp.Start();
+            return RunningApp.OpenSettings();
         }
 
         private static Copy2CallHelpForm OpenHelp()
         {
             FrmSettings settings = OpenSettings();
-            settings.BeginInvoke(new Action(() => Member<Button>(settings, "btnHelp").PerformClick()));
+            settings.BeginInvoke(new Action(() => RunningApp.Field<Button>(settings, "btnHelp").PerformClick()));
             return WaitForWindow<Copy2CallHelpForm>();
         }
 
@@ -364,9 +359,9 @@ namespace Copy2Call.Tests
 
             help.Invoke(new Action(() =>
             {
-                Member<TextBox>(help, "txtFind").Text = "a_c2c_ext";
-                Member<Button>(help, "btnFind").PerformClick();
-                selected = Member<RichTextBox>(help, "txtHelp").SelectedText;
+                RunningApp.Field<TextBox>(help, "txtFind").Text = "a_c2c_ext";
+                RunningApp.Field<Button>(help, "btnFind").PerformClick();
+                selected = RunningApp.Field<RichTextBox>(help, "txtHelp").SelectedText;
             }));
 
             Assert.Equal("A_C2C_EXT", selected);
@@ -379,8 +374,8 @@ namespace Copy2Call.Tests
 
             help.BeginInvoke(new Action(() =>
             {
-                Member<TextBox>(help, "txtFind").Text = "no such words here";
-                Member<Button>(help, "btnFind").PerformClick();
+                RunningApp.Field<TextBox>(help, "txtFind").Text = "no such words here";
+                RunningApp.Field<Button>(help, "btnFind").PerformClick();
             }));
 
             Assert.Equal("Text was not found.", RunningApp.AnswerMessageBox(DialogResult.OK));
@@ -391,7 +386,7 @@ namespace Copy2Call.Tests
         {
             FrmSettings settings = OpenSettings();
 
-            settings.Invoke(new Action(() => Member<Button>(settings, "btnTerm").PerformClick()));
+            settings.Invoke(new Action(() => RunningApp.Field<Button>(settings, "btnTerm").PerformClick()));
             Termofuse terms = WaitForWindow<Termofuse>();
 
             string text = null;
