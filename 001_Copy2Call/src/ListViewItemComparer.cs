@@ -140,6 +140,17 @@ namespace Copy2Call
             // this instance exits.
             using (var singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out createdNew))
             {
+                // Mono's named mutex is per process, so there the running instance is the one whose
+                // pipe takes this launch's request (a plain launch sends an empty one, which the
+                // server drops). Under Mono a message sent right after another on the pipe can be
+                // lost, so the request is not sent again below.
+                bool sentToRunningInstance = createdNew && Type.GetType("Mono.Runtime") != null
+                    && SendPipeMessage(shutdownRequested ? ShutdownPipeCommand : externalDialNumber);
+                if (sentToRunningInstance)
+                {
+                    createdNew = false;
+                }
+
                 StartupDiagnostic.Log("single_instance_check_end", "createdNew=" + createdNew + "; externalDial=" + !string.IsNullOrEmpty(externalDialNumber) + "; shutdown=" + shutdownRequested);
 
                 // A second instance only forwards its request and then returns. Without a dial or
@@ -151,7 +162,7 @@ namespace Copy2Call
                         bool delivered;
                         using (StartupDiagnostic.Stage("single_instance_shutdown_send"))
                         {
-                            delivered = SendShutdownRequest();
+                            delivered = sentToRunningInstance || SendShutdownRequest();
                         }
                         StartupDiagnostic.Log("single_instance_shutdown_send_result", "delivered=" + delivered);
                         if (!delivered)
@@ -165,7 +176,7 @@ namespace Copy2Call
                     {
                         using (StartupDiagnostic.Stage("single_instance_pipe_send"))
                         {
-                            if (!SendExternalDial(externalDialNumber))
+                            if (!sentToRunningInstance && !SendExternalDial(externalDialNumber))
                             {
                                 MessageBox.Show("Copy2Call is already running, but the external dial request could not be delivered.", "Copy2Call", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             }

@@ -19,10 +19,12 @@ namespace Copy2Call.Tests
         {
             RunningApp.Start();
 
-            Assert.True(RunningApp.SendPipeMessage("copy2call:555 0101"));
+            // The second launch hands the number over and ends (LaunchAgain waits for that).
+            RunningApp.LaunchAgain("\"copy2call:555 0101\"");
 
             string line = RunningApp.WaitForOriginate("5550101");
             Assert.Contains("Channel=SIP/" + RunningApp.Extension + ",", line);
+            Assert.Single(RunningApp.StandInLog(), l => l.Contains("action Originate"));
         }
 
         [Theory]

@@ -239,6 +239,15 @@ namespace Copy2Call.Tests
             }
         }
 
+        /// <summary>
+        /// Launches the built Copy2Call.exe once more, with this test host's HOME and TMPDIR (where the
+        /// pipe lives), and waits up to 15 seconds for that second process to end.
+        /// </summary>
+        public static ProcessRun LaunchAgain(string args)
+        {
+            return ProcessRun.Run(ProcessRun.BuiltFile("Copy2Call.exe"), args, Environment.GetEnvironmentVariable("HOME"), 15000, "COPY2CALL_DISABLE_SELF_RELOCATION_FOR_TEST", "1");
+        }
+
         /// <summary>Sends a message on the program's external-dial pipe, as a second launch does.</summary>
         public static bool SendPipeMessage(string message)
         {

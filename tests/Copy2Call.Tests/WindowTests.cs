@@ -147,9 +147,9 @@ namespace Copy2Call.Tests
         public void ShutdownMessageOverThePipeEndsTheRunningInstance()
         {
             Copy2Call form = RunningApp.Start();
-            string command = (string)ProgramType.GetField("ShutdownPipeCommand", AnyMember).GetValue(null);
 
-            Assert.True(RunningApp.SendPipeMessage(command));
+            // Exit code 0: the running instance took the command.
+            Assert.Equal(0, RunningApp.LaunchAgain("/shutdown").ExitCode);
 
             Assert.True(RunningApp.WaitForExit());
             Assert.True(form.IsDisposed);
