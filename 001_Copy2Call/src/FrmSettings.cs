@@ -360,6 +360,9 @@ namespace Copy2Call
 
             this.chkShowCrmContextMenu.Name = "chkShowCrmContextMenu";
             this.chkShowCrmContextMenu.DataBindings.Add("Checked", Settings.Default, "enableContextMenu");
+            // Also assigns the value directly: this box joins the dialog only when the layout
+            // places it, and a binding added before that is not applied under Mono.
+            this.chkShowCrmContextMenu.Checked = Settings.Default.enableContextMenu;
 
             // chkEnExt also keeps the designer's CheckStateChanged handler. Both handlers end up
             // refreshing the extension tooltips.

@@ -68,6 +68,8 @@ namespace Copy2Call.Tests
             Assert.Contains("\"StartOnCall\":true", json);
             Assert.Contains("\"SearchPhones\":true", json);
             Assert.Contains("\"MaxItems\":250", json);
+            // Untouched in the dialog, so the saved default stays.
+            Assert.Contains("\"ShowContextMenu\":true", json);
         }
 
         [Fact]
