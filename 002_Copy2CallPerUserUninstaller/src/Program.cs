@@ -238,8 +238,10 @@ namespace Copy2CallPerUserUninstaller
             while (DateTime.Now < deadline)
             {
                 // Each check enumerates processes afresh, so instances started during the wait are
-                // counted too.
-                if (GetTargetCopy2CallProcesses().Count == 0)
+                // counted too. The processes found are disposed at once; only their count is used.
+                List<Process> running = GetTargetCopy2CallProcesses();
+                running.ForEach(proc => proc.Dispose());
+                if (running.Count == 0)
                 {
                     Log("Copy2Call exited " + reason + ".");
                     return true;
