@@ -656,12 +656,12 @@ namespace Copy2Call
                                 }
                                 OutlookDirectoryEntry user = FindUserByNumber(PhoneNumber);
 
-                                // When the business and company numbers are equal, the entry is
-                                // taken to be a company and its company name is shown. Otherwise
-                                // the contact's full name is shown. This replaces the connected
-                                // line name from the event in every case, including when no
-                                // contact matched.
-                                if (user.BusinessTelephoneNumber == user.CompanyTelephoneNumber)
+                                // When the business and company numbers are set and equal, the
+                                // entry is taken to be a company and its company name is shown.
+                                // Otherwise the contact's full name is shown. This replaces the
+                                // connected line name from the event in every case, including when
+                                // no contact matched.
+                                if (!string.IsNullOrEmpty(user.CompanyTelephoneNumber) && user.BusinessTelephoneNumber == user.CompanyTelephoneNumber)
                                 {
                                     ConnectedLineName = user.CompanyName;
                                 }
@@ -707,8 +707,9 @@ namespace Copy2Call
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception newStateEx)
                 {
+                    StartupDiagnostic.Log("asterisk_newstate_error", "type=" + newStateEx.GetType().Name);
                 }
             }
         }

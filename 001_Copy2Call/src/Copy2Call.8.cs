@@ -30,14 +30,16 @@ namespace Copy2Call
         /// <summary>
         /// Compares the given number with directory entries after every non-digit is stripped from
         /// both sides, so "+1 (555) 010-2030" and "15550102030" compare equal. The comparison runs
-        /// only when the useOutlook setting is on and the number is non-empty; otherwise foundName
-        /// keeps its initial empty string.
+        /// only when the useOutlook setting is on, the directory is loaded and the number is
+        /// non-empty; otherwise foundName keeps its initial empty string. An entry found by its
+        /// company or business number gives its company name when it has one, any other entry its
+        /// full name.
         /// </summary>
         private string FindNameByNumber(string connectedlinenum)
         {
             string foundName = "";
 
-            if (Properties.Settings.Default.useOutlook)
+            if (Properties.Settings.Default.useOutlook && LocalDirectory != null)
             {
 
                 List<OutlookDirectoryEntry> foundMobileList = new List<OutlookDirectoryEntry>();
@@ -121,6 +123,9 @@ namespace Copy2Call
 
                             return false;
                         }).ToList();
+
+                    if (xx.Count > 0) foundName = xx[0].FullName ?? "";
+                    if (yy.Count > 0 && !string.IsNullOrEmpty(yy[0].CompanyName)) foundName = yy[0].CompanyName;
                 }
             }
         return foundName;

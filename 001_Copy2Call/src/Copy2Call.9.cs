@@ -737,6 +737,7 @@ namespace Copy2Call
 					// 100-pixel-wide header and 60-pixel text it starts at Left + 20, with one
 					// extra pixel down.
 					e.Graphics.DrawString(tabPages.TabPages[e.Index].Text, f, Brushes.Black, e.Bounds.Left + (e.Bounds.Width - sz.Width) / 2, e.Bounds.Top + (e.Bounds.Height - sz.Height) / 2 + 1);
+					f.Dispose();
 
 				}
 			}
@@ -748,6 +749,7 @@ namespace Copy2Call
 					Font fb = new Font(e.Font, FontStyle.Bold);
 					SizeF szb = e.Graphics.MeasureString(tabPages.TabPages[e.Index].Text, e.Font);
 					e.Graphics.DrawString(tabPages.TabPages[e.Index].Text, e.Font, Brushes.Black, e.Bounds.Left + (e.Bounds.Width - szb.Width) / 2, e.Bounds.Top + (e.Bounds.Height - szb.Height) / 2 + 1);
+					fb.Dispose();
 
 
 				}

@@ -124,7 +124,9 @@ namespace Copy2Call
         private static string QuoteArgument(string value)
         {
             if (value == null) return "\"\"";
-            return "\"" + value.Replace("\"", "\\\"") + "\"";
+            // Backslashes before a quote or at the end are doubled, so they stay literal inside
+            // the quotes.
+            return "\"" + System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         private static Version ReadFileVersion(string path)

@@ -62,7 +62,7 @@ namespace Copy2Call
             {
                 StartupDiagnostic.Log("crm_launch_start", BuildLogDetail(action, callerNumber, "ok", plan.SanitizedSummary));
                 WriteTrace("start", action, command, expanded, callerNumber, selectedContactSummary, selectedEmail, effectiveSource, plan, "ok");
-                Process.Start(plan.ToProcessStartInfo());
+                Process.Start(plan.ToProcessStartInfo())?.Dispose();
                 WriteTrace("success", action, command, expanded, callerNumber, selectedContactSummary, selectedEmail, effectiveSource, plan, "launched");
                 return true;
             }

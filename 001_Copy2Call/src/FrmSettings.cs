@@ -184,6 +184,12 @@ namespace Copy2Call
         /// </summary>
         private Copy2Call copy2Call;
         private IContainer components;
+
+        /// <summary>
+        /// The refresh-time box's range tooltip, built on the first hover and disposed with the
+        /// dialog.
+        /// </summary>
+        private ToolTip refreshTimeToolTip;
         private Button btnCancel;
         private Button btnSave;
         private TextBox txtCRMURL;
@@ -2985,7 +2991,7 @@ namespace Copy2Call
 
             if (!PrepareSettingsForSave(uiUsedAccounts, shouldPreserveSavedAccounts))
             {
-                // Save's designer DialogResult would close the dialog; it stays open to be corrected.
+                // Only a finished save answers OK and closes the dialog; it stays open to be corrected.
                 DialogResult = DialogResult.None;
                 saveResult = "prepare-failed";
                 SettingsSaveTrace.End(currentSettingsSaveTrace, saveResult);
@@ -3357,23 +3363,23 @@ namespace Copy2Call
         }
 
         /// <summary>
-        /// Builds a new tooltip on each hover and shows the allowed range for two seconds.
+        /// Shows the allowed range for two seconds in one tooltip that every hover reuses.
         /// </summary>
         private void tbOLRefreshTime_MouseHover(Object sender, EventArgs e)
         {
             TextBox t = (TextBox)sender;
             Int32 toolExpiresIn = 2000;
-            ToolTip toolTip1 = new ToolTip();
-            toolTip1.Show("Enter number from 10 to 1000 min.", t, 20, 30, toolExpiresIn);
+            if (refreshTimeToolTip == null) refreshTimeToolTip = new ToolTip();
+            refreshTimeToolTip.Show("Enter number from 10 to 1000 min.", t, 20, 30, toolExpiresIn);
 
         }
 
         /// <summary>
-        /// Rejects every typed character that is not a digit.
+        /// Rejects every typed character that is not a digit; control keys such as Backspace pass.
         /// </summary>
         private void tbOLRefreshTime_KeyPress(Object sender, KeyPressEventArgs e)
         {
-            if (!Char.IsDigit(e.KeyChar))
+            if (!Char.IsDigit(e.KeyChar) && !Char.IsControl(e.KeyChar))
             {
                 e.Handled = true;
             }
@@ -3480,7 +3486,8 @@ namespace Copy2Call
         }
 
         /// <summary>
-        /// Disposes the designer's component container before the base form cleans up.
+        /// Disposes the designer's component container and the refresh-time tooltip before the
+        /// base form cleans up.
         /// </summary>
         protected override void Dispose(Boolean disposing)
         {
@@ -3488,6 +3495,7 @@ namespace Copy2Call
             {
                 components.Dispose();
             }
+            if (disposing && refreshTimeToolTip != null) refreshTimeToolTip.Dispose();
             base.Dispose(disposing);
         }
 
@@ -3578,7 +3586,7 @@ namespace Copy2Call
             // 
             // btnSave
             // 
-            this.btnSave.DialogResult = DialogResult.OK;
+            this.btnSave.DialogResult = DialogResult.None;
             this.btnSave.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(0)));
             this.btnSave.ForeColor = Color.ForestGreen;
             this.btnSave.Location = new Point(10, 3);

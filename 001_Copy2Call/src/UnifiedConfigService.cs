@@ -141,9 +141,9 @@ namespace Copy2Call
                     ? new List<string>()
                     : new List<string>(currentConfig.Metadata.MigratedFrom);
                 // The config is rebuilt from the flat map, so fields without a flat key (update
-                // sources, last auto-check, auto-seed flag, creation time) come out at defaults
-                // until the next call restores them. Startup, Protocol and Directory are
-                // recomputed from StartupShortcutHelper and the fixed app-settings table.
+                // sources, last auto-check, auto-seed flag, creation time, the UI and Directory
+                // sections) come out at defaults until the next call restores them. Startup and
+                // Protocol are recomputed from StartupShortcutHelper.
                 cachedConfig = BuildConfigFromSettingsDictionary(data, previousMigrated, false, LoadCurrentAppSettings());
                 // Must run after the rebuild and before SaveConfig; without it every settings save
                 // would reset the fields listed above.
@@ -531,9 +531,10 @@ namespace Copy2Call
                 }
                 catch (Exception ex)
                 {
-                    // The damaged file is copied aside before anything overwrites it. Any
-                    // exception inside the try lands here, including one from the repair save, not
-                    // only a parse error.
+                    // A file that was read and normalized stays in use when only its repair save
+                    // failed; the repair is tried again on the next load.
+                    if (cachedConfig != null) return cachedConfig;
+                    // The damaged file is copied aside before anything overwrites it.
                     var backup = BackupMalformedJson(ex);
                     cachedConfig = BuildMigrationConfig(properties, "malformed-json");
                     // No backup here: BackupMalformedJson has already copied the damaged file.
@@ -695,9 +696,9 @@ namespace Copy2Call
         /// <summary>
         /// Copies fields that have no flat settings key from the config as it was before a rebuild.
         /// A blank CreatedUtc or CreatedByVersion in source leaves the target's value;
-        /// MigratedFrom, the auto-seed flag and the update sources and last-check fields are always
-        /// copied, a missing sources list becoming empty. Does nothing when either config or its
-        /// Metadata is null.
+        /// MigratedFrom, the auto-seed flag, the update sources and last-check fields and the UI and
+        /// Directory sections are always copied, a missing sources list becoming empty. Does
+        /// nothing when either config or its Metadata is null.
         /// </summary>
         private static void PreserveStableMetadata(UnifiedCopy2CallConfig target, UnifiedCopy2CallConfig source)
         {
@@ -723,6 +724,8 @@ namespace Copy2Call
                 target.Update.LastAutoCheckUtc = source.Update.LastAutoCheckUtc;
                 target.Update.LastAutoCheckVersion = source.Update.LastAutoCheckVersion;
             }
+            target.UI = CloneSection(source.UI) ?? target.UI;
+            target.Directory = CloneSection(source.Directory) ?? target.Directory;
         }
 
         /// <summary>

@@ -78,12 +78,29 @@ namespace Copy2Call.Tests
             Assert.Equal("ctx-saved", config.Asterisk.Context);
             Assert.Equal(new[] { "Mailbox A" }, config.Outlook.UsedAccounts);
 
+            // The UI and Directory sections have no setting of their own; a save keeps what the file holds.
+            string path = UnifiedConfigService.ConfigPath;
+            File.WriteAllText(path, File.ReadAllText(path).Replace("\"ActiveTab\":\"\"", "\"ActiveTab\":\"tabHistory\"").Replace("\"LocalPath\":\"local.xml\"", "\"LocalPath\":\"my-directory.xml\""));
+            Settings.Default.searchPhones = true;
+            Settings.Default.Save();
+            config = UnifiedConfigService.ReloadCurrentConfig(Settings.Default.Properties);
+            Assert.True(config.Search.SearchPhones);
+            Assert.Equal("tabHistory", config.UI.ActiveTab);
+            Assert.Equal("my-directory.xml", config.Directory.LocalPath);
+
             AsteriskSettingsFile file = AsteriskSettingsFileStore.LoadOrCreate();
             file.Context = "ctx-from-file";
             AsteriskSettingsFileStore.Save(file, "test");
             Settings.Default.Reload();
             Assert.Equal("ctx-from-file", Settings.Default.asteriskContext);
             Assert.Equal("Mailbox A", Settings.Default.usedAccounts.Cast<string>().Single());
+
+            // An older-schema file is still read when its repair save cannot write the side file.
+            File.WriteAllText(path, File.ReadAllText(path).Replace("{\"SchemaVersion\":4,", "{\"SchemaVersion\":3,"));
+            Directory.CreateDirectory(path + ".tmp");
+            config = UnifiedConfigService.ReloadCurrentConfig(Settings.Default.Properties);
+            Assert.Equal("ctx-from-file", config.Asterisk.Context);
+            Assert.Contains("\"SchemaVersion\":3,", File.ReadAllText(path));
         }
 
         [Fact]

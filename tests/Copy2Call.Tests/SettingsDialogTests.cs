@@ -157,8 +157,13 @@ namespace Copy2Call.Tests
 
             Assert.Contains("AMI password was not changed", RunningApp.AnswerMessageBox(DialogResult.OK));
             RunningApp.WaitFor(() => RunningApp.Field<object>(dialog, "currentSettingsSaveTrace") == null, "the save handler to end");
-            // The refused save leaves the dialog unanswered; Mono then closes it as cancelled.
+            // The refused save leaves the dialog open and unanswered, to be corrected or cancelled.
+            RunningApp.Ui(() => { });
+            RunningApp.Ui(() => { });
+            Assert.False(dialog.IsDisposed);
+            Assert.True(dialog.Visible);
             Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+            dialog.Invoke(new Action(() => RunningApp.Field<Button>(dialog, "btnCancel").PerformClick()));
             RunningApp.WaitFor(() => dialog.IsDisposed, "the settings dialog to close");
             Assert.Contains("\"Values\":[\"101\",\"\",\"\",\"\"]", Json());
             string stored;

@@ -1,8 +1,9 @@
 /*
  * The main window and the windows it opens, driven through the handlers the user reaches: the tray
  * icon and its menu, the command-line switches and the shutdown pipe message, the contacts grid
- * from the contacts.dat cache with its search and dialling, the call history with its filters,
- * search and redial, and the help and terms windows of the settings dialog.
+ * from the contacts.dat cache with its search, dialling and names of incoming calls, the call
+ * history with its filters, search and redial, and the help and terms windows of the settings
+ * dialog.
  */
 using System;
 using System.Collections.Generic;
@@ -225,7 +226,7 @@ namespace Copy2Call.Tests
         }
 
         [Fact]
-        public void ContactsGridIsFilledFromTheContactsCache()
+        public void ContactsFromTheCacheFillTheGridAndNameIncomingCalls()
         {
             RunningApp.Start(WithContactsCache);
 
@@ -233,6 +234,11 @@ namespace Copy2Call.Tests
 
             Assert.Equal(new[] { "Alice Archer", "Bob Baker" }, Column("outlookGridView", "FullName"));
             Assert.Equal(new[] { "555-0101", "555 0202" }, Column("outlookGridView", "MobileTelephoneNumber"));
+
+            // A contact with a company but no company or business number is named as a person.
+            List<string> balloons = RunningApp.RecordBalloons();
+            RunningApp.Control("incoming 101 5550202 Bob missed");
+            RunningApp.WaitFor(() => RunningApp.Shown(balloons, "Incoming call from 5550202 (Bob Baker)"), "the contact's name in the incoming call balloon");
         }
 
         [Fact]
