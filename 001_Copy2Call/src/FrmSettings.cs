@@ -2992,7 +2992,6 @@ namespace Copy2Call
             if (!PrepareSettingsForSave(uiUsedAccounts, shouldPreserveSavedAccounts))
             {
                 // Only a finished save answers OK and closes the dialog; it stays open to be corrected.
-                DialogResult = DialogResult.None;
                 saveResult = "prepare-failed";
                 SettingsSaveTrace.End(currentSettingsSaveTrace, saveResult);
                 currentSettingsSaveTrace = null;

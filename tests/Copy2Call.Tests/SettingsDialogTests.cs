@@ -157,7 +157,8 @@ namespace Copy2Call.Tests
 
             Assert.Contains("AMI password was not changed", RunningApp.AnswerMessageBox(DialogResult.OK));
             RunningApp.WaitFor(() => RunningApp.Field<object>(dialog, "currentSettingsSaveTrace") == null, "the save handler to end");
-            // The refused save leaves the dialog open and unanswered, to be corrected or cancelled.
+            // The refused save leaves the dialog open and unanswered, to be corrected or cancelled;
+            // two turns of the UI thread give a dialog that is closing the time to close.
             RunningApp.Ui(() => { });
             RunningApp.Ui(() => { });
             Assert.False(dialog.IsDisposed);
