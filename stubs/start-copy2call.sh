@@ -8,7 +8,7 @@
 # as an installer would, and the stand-in is started with the same user and secret.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
-bin=$root/001_Copy2Call/bin/Debug/net48
+bin=$root/Copy2Call/bin/Debug/net48
 config=$bin/Copy2Call.exe.config
 secret=$(sed -n 's/.*key="astPass" value="\([^"]*\)".*/\1/p' "$config")
 if [ -z "$secret" ]; then
