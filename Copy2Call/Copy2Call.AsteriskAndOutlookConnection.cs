@@ -51,7 +51,7 @@ namespace Copy2Call
                 AstCon.Cdr += new AsterNET.Manager.CdrEventHandler(astCon_Cdr);
                 AstCon.ExtensionStatus += new ExtensionStatusEventHandler(astCon_ExtStatus);
                 AstCon.NewChannel += new NewChannelEventHandler(astCon_NewChannel);
-                AstCon.OriginateResponse += new OriginateResponseEventHandler(astCon_OriginateResponce);
+                AstCon.OriginateResponse += new OriginateResponseEventHandler(astCon_OriginateResponse);
                 AstCon.Hangup += new HangupEventHandler(astCon_Hangup);
                 AstCon.NewState += new NewStateEventHandler(astCon_NewState);
                 AstCon.Link += new LinkEventHandler(astCon_Link);

@@ -403,7 +403,7 @@ namespace Copy2Call
         /// the pending call and returns the tray and Octopus state to idle. This branch does not
         /// return, so the originate can still be recorded below.
         /// </summary>
-        private void astCon_OriginateResponce(object sender, AsterNET.Manager.Event.OriginateResponseEvent e)
+        private void astCon_OriginateResponse(object sender, AsterNET.Manager.Event.OriginateResponseEvent e)
         {
             if (isOctopusCallActive && !IsSuccessResponse(e.Response))
             {

@@ -54,7 +54,7 @@ namespace Copy2Call
             this.toolStrip1 = new ToolStrip();
             this.toolStripLabel2 = new ToolStripLabel();
             this.tbHistoryFilter = new ToolStripTextBox();
-            this.btnRefreshOurlook = new Button();
+            this.btnRefreshOutlook = new Button();
             this.progressBar1 = new ProgressBar();
             this.historyFilterPanel = new Panel();
             this.btnH_Answered = new Button();
@@ -322,12 +322,12 @@ namespace Copy2Call
             this.toolStrip3.Name = "toolStrip3";
             this.toolStrip3.Visible = false;
 
-            this.btnRefreshOurlook.Location = new Point(226, 3);
-            this.btnRefreshOurlook.Name = "btnRefreshOurlook";
-            this.btnRefreshOurlook.Size = new Size(30, 30);
-            this.btnRefreshOurlook.TabIndex = 1;
-            this.btnRefreshOurlook.Text = "Refresh";
-            this.btnRefreshOurlook.Click += new System.EventHandler(this.BtnRefreshOurlook_Click);
+            this.btnRefreshOutlook.Location = new Point(226, 3);
+            this.btnRefreshOutlook.Name = "btnRefreshOutlook";
+            this.btnRefreshOutlook.Size = new Size(30, 30);
+            this.btnRefreshOutlook.TabIndex = 1;
+            this.btnRefreshOutlook.Text = "Refresh";
+            this.btnRefreshOutlook.Click += new System.EventHandler(this.BtnRefreshOutlook_Click);
 
             this.progressBar1.Location = new Point(276, 9);
             this.progressBar1.Name = "progressBar1";
@@ -346,7 +346,7 @@ namespace Copy2Call
             this.outlookGridView.RowPrePaint += new DataGridViewRowPrePaintEventHandler(this.OutlookGridView_RowPrePaint);
 
             this.tabOutlook2.Controls.Add(this.outlookGridView);
-            this.tabOutlook2.Controls.Add(this.btnRefreshOurlook);
+            this.tabOutlook2.Controls.Add(this.btnRefreshOutlook);
             this.tabOutlook2.Controls.Add(this.progressBar1);
             this.tabOutlook2.Controls.Add(this.toolStrip4);
             this.tabOutlook2.Controls.Add(this.toolStrip3);

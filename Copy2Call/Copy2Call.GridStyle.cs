@@ -136,37 +136,37 @@ namespace Copy2Call
 
             // The refresh button becomes an icon-only flat button. Its border colour and
             // background match the strip, so only the hover and press colours show it as a button.
-            btnRefreshOurlook.Image = GetImageResourceBitmap("Copy2CallRefreshBlue", 26, 26);
-            btnRefreshOurlook.ImageAlign = ContentAlignment.MiddleCenter;
-            btnRefreshOurlook.Padding = Padding.Empty;
-            btnRefreshOurlook.Text = string.Empty;
-            btnRefreshOurlook.Anchor = AnchorStyles.Left | AnchorStyles.Top;
-            btnRefreshOurlook.BackColor = SearchStripBlue;
-            btnRefreshOurlook.ForeColor = BrandDarkBlue;
-            btnRefreshOurlook.FlatStyle = FlatStyle.Flat;
-            btnRefreshOurlook.FlatAppearance.BorderSize = 0;
-            btnRefreshOurlook.FlatAppearance.BorderColor = SearchStripBlue;
-            btnRefreshOurlook.FlatAppearance.MouseOverBackColor = Color.FromArgb(216, 236, 247);
-            btnRefreshOurlook.FlatAppearance.MouseDownBackColor = Color.FromArgb(196, 222, 238);
+            btnRefreshOutlook.Image = GetImageResourceBitmap("Copy2CallRefreshBlue", 26, 26);
+            btnRefreshOutlook.ImageAlign = ContentAlignment.MiddleCenter;
+            btnRefreshOutlook.Padding = Padding.Empty;
+            btnRefreshOutlook.Text = string.Empty;
+            btnRefreshOutlook.Anchor = AnchorStyles.Left | AnchorStyles.Top;
+            btnRefreshOutlook.BackColor = SearchStripBlue;
+            btnRefreshOutlook.ForeColor = BrandDarkBlue;
+            btnRefreshOutlook.FlatStyle = FlatStyle.Flat;
+            btnRefreshOutlook.FlatAppearance.BorderSize = 0;
+            btnRefreshOutlook.FlatAppearance.BorderColor = SearchStripBlue;
+            btnRefreshOutlook.FlatAppearance.MouseOverBackColor = Color.FromArgb(216, 236, 247);
+            btnRefreshOutlook.FlatAppearance.MouseDownBackColor = Color.FromArgb(196, 222, 238);
             // Centres the button vertically in the strip. If the button is taller than the strip,
             // the top is clamped to 0.
             int refreshY = Math.Max(0, (toolStrip4.Height - SearchRefreshButtonSize) / 2);
             // Sits just right of the search field, SearchFieldWidth + 10 past the strip's left
             // padding.
-            btnRefreshOurlook.Location = new Point(toolStrip4.Padding.Left + SearchFieldWidth + 10, refreshY);
-            btnRefreshOurlook.Size = new Size(SearchRefreshButtonSize, SearchRefreshButtonSize);
-            btnRefreshOurlook.Cursor = Cursors.Hand;
-            mainWindowToolTip.SetToolTip(btnRefreshOurlook, "Refresh");
+            btnRefreshOutlook.Location = new Point(toolStrip4.Padding.Left + SearchFieldWidth + 10, refreshY);
+            btnRefreshOutlook.Size = new Size(SearchRefreshButtonSize, SearchRefreshButtonSize);
+            btnRefreshOutlook.Cursor = Cursors.Hand;
+            mainWindowToolTip.SetToolTip(btnRefreshOutlook, "Refresh");
 
             progressBar1.Anchor = AnchorStyles.Left | AnchorStyles.Top;
             // The progress bar follows the refresh button's right edge, so the button's position
             // must be set first.
-            progressBar1.Location = new Point(btnRefreshOurlook.Right + TopBandOctopusFilterGap, 9);
+            progressBar1.Location = new Point(btnRefreshOutlook.Right + TopBandOctopusFilterGap, 9);
             progressBar1.Size = new Size(220, TopBandBrandLeftGap);
             progressBar1.BringToFront();
             // The button is raised after the progress bar so that it stays on top if the two
             // overlap.
-            btnRefreshOurlook.BringToFront();
+            btnRefreshOutlook.BringToFront();
 
             // Wiring runs before the styles are applied, so the toggle buttons already respond
             // when their look is set.

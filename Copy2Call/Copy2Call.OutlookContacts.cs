@@ -451,7 +451,7 @@ namespace Copy2Call
         /// Environment.NewLine. Leaves A and B give "A" + NewLine + "B" + NewLine, and a tree with
         /// no leaves gives an empty string.
         /// </summary>
-        public static string GetFolders1(Microsoft.Office.Interop.Outlook.MAPIFolder folder) //recursive get info from folders 
+        public static string GetFoldersAsText(Microsoft.Office.Interop.Outlook.MAPIFolder folder) //recursive get info from folders 
         {
             string folderString = string.Empty;
             if (folder.Folders.Count == 0)
@@ -463,7 +463,7 @@ namespace Copy2Call
             else//przeszukanie wglab
                 foreach (Microsoft.Office.Interop.Outlook.MAPIFolder folder1 in folder.Folders)
             {
-                    folderString += GetFolders1(folder1);
+                    folderString += GetFoldersAsText(folder1);
                 }
             return folderString;
         }

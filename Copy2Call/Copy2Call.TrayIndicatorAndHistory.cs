@@ -332,11 +332,11 @@ namespace Copy2Call
         }
 
         /// <summary>
-        /// Reads history2.csv into LocalHistory, at most maxHistoryLenght calls, binds it to the
+        /// Reads history2.csv into LocalHistory, at most maxHistoryLength calls, binds it to the
         /// history grid, sets the grid up and applies the saved filters. Lines that do not hold
         /// all fields are skipped; an unreadable file gives an empty history.
         /// </summary>
-        private void LoadHisory()
+        private void LoadHistory()
         {
             LocalHistory = new List<HistoryDirectoryEntry>();
             try
@@ -345,7 +345,7 @@ namespace Copy2Call
                 {
                     foreach (string line in File.ReadAllLines(AppHistoryFilePath, Encoding.UTF8))
                     {
-                        if (LocalHistory.Count >= maxHistoryLenght)
+                        if (LocalHistory.Count >= maxHistoryLength)
                             break;
 
                         List<string> fields = ParseHistoryCsvLine(line);
@@ -370,7 +370,7 @@ namespace Copy2Call
         }
 
         /// <summary>
-        /// Puts a call at the top of the history, drops the oldest beyond maxHistoryLenght,
+        /// Puts a call at the top of the history, drops the oldest beyond maxHistoryLength,
         /// refreshes the grid with the current search and filters and saves the file. Calls from
         /// the exchange's thread are posted to the UI thread.
         /// </summary>
@@ -386,7 +386,7 @@ namespace Copy2Call
                 LocalHistory = new List<HistoryDirectoryEntry>();
 
             LocalHistory.Insert(0, CreateHistoryEntry(number, name, company, email, DateTime.Now.ToString(HistoryDateFormat), callType, answered.ToString()));
-            while (LocalHistory.Count > Math.Max(0, maxHistoryLenght))
+            while (LocalHistory.Count > Math.Max(0, maxHistoryLength))
                 LocalHistory.RemoveAt(LocalHistory.Count - 1);
 
             ApplyHistorySearchFilter(GetHistorySearchText());

@@ -202,7 +202,7 @@ namespace Copy2Call
 			}
 		}
         
-        private void BtnRefreshOurlook_Click(object sender, EventArgs e)
+        private void BtnRefreshOutlook_Click(object sender, EventArgs e)
 		{
 			StartupDiagnostic.Log("outlook_manual_refresh_click", "");
 			// The manual button passes true, while the auto-refresh timer below uses the default

@@ -268,7 +268,7 @@ namespace Copy2Call
         private ToolStripLabel toolStripLabel1;
         private ToolStripTextBox tbFilterOutlook2;
         private ProgressBar progressBar1;
-        private Button btnRefreshOurlook;
+        private Button btnRefreshOutlook;
         private GroupBox grpExt;
         private Panel panel12;
         private Button btnOutlookTab;
@@ -307,7 +307,7 @@ namespace Copy2Call
         /// Defaults to 100 but is replaced in the constructor by the txtHistoryItems user setting
         /// before history is loaded.
         /// </summary>
-        private int maxHistoryLenght = 100;
+        private int maxHistoryLength = 100;
         public string[] baseSettingsUserUsedAccounts = new string[0];
         private string formText = "";
         private BindingSource historyBindSrc = new BindingSource();
@@ -544,10 +544,10 @@ namespace Copy2Call
             this.Shown += Copy2Call_Shown;
 
             // Parsed from the user setting, replacing the default of 100, and must be set before
-            // LoadHisory reads history.
-            this.maxHistoryLenght = int.Parse(Properties.Settings.Default.txtHistoryItems);
+            // LoadHistory reads history.
+            this.maxHistoryLength = int.Parse(Properties.Settings.Default.txtHistoryItems);
             using (StartupDiagnostic.Stage("history_load_startup")) {
-                LoadHisory();
+                LoadHistory();
             }
             StartupDiagnostic.Log("form_constructor_end", "");
         }
