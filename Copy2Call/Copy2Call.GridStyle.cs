@@ -42,30 +42,29 @@ namespace Copy2Call
                 return;
 
             int brandSlotStartX = panelAddExts.Right + TopBandBrandLeftGap;
-            int brandMinimumWidth = 300 + 40;
             // The slot starts at the largest of three candidates, so the preview never overlaps
             // the add-extension panel, the history filter panel or the 340 px brand minimum. For
             // example, if the brand slot starts at 420, the preview can start no earlier than 420
             // + 340 + 16 = 776. Because of this, LayoutTopBandBrand always finds at least 340 px
             // when the preview is visible.
-            int previewSlotStartX = Math.Max(Math.Max(panelAddExts.Right + 12, historyFilterPanel.Right + TopBandOctopusFilterGap), brandSlotStartX + brandMinimumWidth + 16);
+            int previewSlotStartX = Math.Max(Math.Max(panelAddExts.Right + TopBandOctopusMargin, historyFilterPanel.Right + TopBandOctopusFilterGap), brandSlotStartX + TopBandBrandMinWidth + TopBandBrandRightGap);
             int availableWidth = btnSettingsOld.Left - TopBandOctopusConfigGap - previewSlotStartX;
             // Height is the smaller of TopBandOctopusVerticalExtent and panel6's height minus 4,
             // and never negative.
             int availableHeight = Math.Min(TopBandOctopusVerticalExtent, Math.Max(0, panel6.Height - 4));
 
-            if (availableWidth < DynamicGridDefaultMinColumnWidth || availableHeight < TopBandOctopusFilterGap || octopusPreviewControl.Image == null)
+            if (availableWidth < 80 || availableHeight < 20 || octopusPreviewControl.Image == null)
             {
                 octopusPreviewControl.Visible = false;
                 return;
             }
 
-            // Width follows height times the image ratio, raised to
-            // DynamicGridDefaultMinColumnWidth and capped at the available width. The image is
-            // then centred in the leftover space. For example, a 200x100 image with a height of 60
-            // gives a width of 120; with 300 px available, left is the slot start plus 90.
+            // Width follows height times the image ratio, raised to 80 and capped at the
+            // available width. The image is then centred in the leftover space. For example, a
+            // 200x100 image with a height of 60 gives a width of 120; with 300 px available, left
+            // is the slot start plus 90.
             double imageRatio = (double)octopusPreviewControl.Image.Width / octopusPreviewControl.Image.Height;
-            int drawWidth = Math.Min(availableWidth, Math.Max(DynamicGridDefaultMinColumnWidth, (int)Math.Round(availableHeight * imageRatio)));
+            int drawWidth = Math.Min(availableWidth, Math.Max(80, (int)Math.Round(availableHeight * imageRatio)));
             int left = previewSlotStartX + Math.Max(0, (availableWidth - drawWidth) / 2);
 
             // The control is told the top band's height separately from its own size, which may be
@@ -88,15 +87,14 @@ namespace Copy2Call
             if (topBandBrandControl == null)
                 return;
 
-            int minimumBrandWidth = 300 + 40;
             int left = panelAddExts.Right + TopBandBrandLeftGap;
             int rightLimit = octopusPreviewControl != null && octopusPreviewControl.Visible
-                ? octopusPreviewControl.Left - 16
+                ? octopusPreviewControl.Left - TopBandBrandRightGap
                 : btnSettingsOld.Left - TopBandOctopusConfigGap;
             int width = rightLimit - left;
 
             // Below the 340 px minimum the brand is hidden rather than squeezed.
-            if (width < minimumBrandWidth)
+            if (width < TopBandBrandMinWidth)
             {
                 topBandBrandControl.Visible = false;
                 return;
@@ -136,7 +134,7 @@ namespace Copy2Call
 
             // The refresh button becomes an icon-only flat button. Its border colour and
             // background match the strip, so only the hover and press colours show it as a button.
-            btnRefreshOutlook.Image = GetImageResourceBitmap("Copy2CallRefreshBlue", 26, 26);
+            btnRefreshOutlook.Image = GetImageResourceBitmap("Copy2CallRefreshBlue", SearchRefreshIconSize, SearchRefreshIconSize);
             btnRefreshOutlook.ImageAlign = ContentAlignment.MiddleCenter;
             btnRefreshOutlook.Padding = Padding.Empty;
             btnRefreshOutlook.Text = string.Empty;
@@ -153,7 +151,7 @@ namespace Copy2Call
             int refreshY = Math.Max(0, (toolStrip4.Height - SearchRefreshButtonSize) / 2);
             // Sits just right of the search field, SearchFieldWidth + 10 past the strip's left
             // padding.
-            btnRefreshOutlook.Location = new Point(toolStrip4.Padding.Left + SearchFieldWidth + 10, refreshY);
+            btnRefreshOutlook.Location = new Point(toolStrip4.Padding.Left + SearchFieldWidth + SearchRefreshButtonGap, refreshY);
             btnRefreshOutlook.Size = new Size(SearchRefreshButtonSize, SearchRefreshButtonSize);
             btnRefreshOutlook.Cursor = Cursors.Hand;
             mainWindowToolTip.SetToolTip(btnRefreshOutlook, "Refresh");
@@ -161,8 +159,8 @@ namespace Copy2Call
             progressBar1.Anchor = AnchorStyles.Left | AnchorStyles.Top;
             // The progress bar follows the refresh button's right edge, so the button's position
             // must be set first.
-            progressBar1.Location = new Point(btnRefreshOutlook.Right + TopBandOctopusFilterGap, 9);
-            progressBar1.Size = new Size(220, TopBandBrandLeftGap);
+            progressBar1.Location = new Point(btnRefreshOutlook.Right + 20, 9);
+            progressBar1.Size = new Size(220, 18);
             progressBar1.BringToFront();
             // The button is raised after the progress bar so that it stays on top if the two
             // overlap.
@@ -247,7 +245,7 @@ namespace Copy2Call
             grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
             grid.ColumnHeadersHeight = 29;
             grid.RowHeadersWidthSizeMode = DataGridViewRowHeadersWidthSizeMode.DisableResizing;
-            grid.RowHeadersWidth = 44;
+            grid.RowHeadersWidth = GridRowHeaderWidth;
             grid.RowTemplate.Height = 27;
             grid.RowTemplate.MinimumHeight = 27;
             grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None;
@@ -370,8 +368,8 @@ namespace Copy2Call
                 typeIconColumn.DefaultCellStyle.Padding = Padding.Empty;
                 typeIconColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
                 typeIconColumn.Resizable = DataGridViewTriState.False;
-                typeIconColumn.MinimumWidth = 44;
-                typeIconColumn.Width = 44;
+                typeIconColumn.MinimumWidth = HistoryTypeColumnWidth;
+                typeIconColumn.Width = HistoryTypeColumnWidth;
             }
 
             // PhoneNum uses the action blue like the contact grid's phone columns; the descriptive
@@ -393,7 +391,7 @@ namespace Copy2Call
             grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
             // The row header is reset to 44 only while it is visible; otherwise its width is left
             // as it is.
-            grid.RowHeadersWidth = grid.RowHeadersVisible ? 44 : grid.RowHeadersWidth;
+            grid.RowHeadersWidth = grid.RowHeadersVisible ? GridRowHeaderWidth : grid.RowHeadersWidth;
 
             foreach (DataGridViewColumn column in grid.Columns)
             {
@@ -404,9 +402,9 @@ namespace Copy2Call
                 {
                     // Hidden columns keep their current width.
                     int stableColumnWidth = GetStableGridColumnWidth(grid, column);
-                    // MinimumWidth takes the smaller of the stable width and
-                    // PendingOutgoingWindowSeconds, and Width is set after it.
-                    column.MinimumWidth = Math.Min(stableColumnWidth, PendingOutgoingWindowSeconds);
+                    // MinimumWidth takes the smaller of the stable width and 60, and
+                    // Width is set after it.
+                    column.MinimumWidth = Math.Min(stableColumnWidth, 60);
                     column.Width = stableColumnWidth;
                 }
             }
@@ -417,8 +415,7 @@ namespace Copy2Call
         /// <summary>
         /// Looks a width up by column name, ignoring case. History-only names are checked first.
         /// Names shared by both grids follow, so the history grid also gets these values; for
-        /// example, any name containing "Telephone" gets 128. Names matching nothing fall back to
-        /// DynamicGridSizingDebounceMs.
+        /// example, any name containing "Telephone" gets 128. Names matching nothing fall back to 120.
         /// </summary>
         private int GetStableGridColumnWidth(DataGridView grid, DataGridViewColumn column)
         {
@@ -427,7 +424,7 @@ namespace Copy2Call
             if (grid == historyGridView)
             {
                 if (string.Equals(columnName, "TypeIcon", StringComparison.OrdinalIgnoreCase))
-                    return 44;
+                    return HistoryTypeColumnWidth;
 
                 if (string.Equals(columnName, "PhoneNum", StringComparison.OrdinalIgnoreCase))
                     return 128;
@@ -439,7 +436,7 @@ namespace Copy2Call
                     string.Equals(columnName, "Email", StringComparison.OrdinalIgnoreCase))
                     return 220;
                 if (string.Equals(columnName, "CallDate", StringComparison.OrdinalIgnoreCase))
-                    return TrayHideAnimationMs;
+                    return 150;
             }
 
             if (string.Equals(columnName, "FullName", StringComparison.OrdinalIgnoreCase))
@@ -455,9 +452,9 @@ namespace Copy2Call
                 return 220;
 
             if (string.Equals(columnName, "CompanyName", StringComparison.OrdinalIgnoreCase))
-                return DynamicGridDateMaxColumnWidth;
+                return 190;
 
-            return DynamicGridSizingDebounceMs;
+            return 120;
         }
 
         /// <summary>
@@ -514,22 +511,22 @@ namespace Copy2Call
 
             if (grid == historyGridView && string.Equals(columnName, "TypeIcon", StringComparison.OrdinalIgnoreCase))
             {
-                minWidth = 44;
-                maxWidth = 44;
+                minWidth = HistoryTypeColumnWidth;
+                maxWidth = HistoryTypeColumnWidth;
                 return;
             }
 
             if (IsPhoneColumnName(columnName) || string.Equals(columnName, "PhoneNum", StringComparison.OrdinalIgnoreCase))
             {
                 minWidth = DynamicGridPhoneMinColumnWidth;
-                maxWidth = 180;
+                maxWidth = DynamicGridPhoneMaxColumnWidth;
                 return;
             }
 
             if (string.Equals(columnName, "Email", StringComparison.OrdinalIgnoreCase))
             {
                 minWidth = DynamicGridDefaultMinColumnWidth;
-                maxWidth = 380;
+                maxWidth = DynamicGridEmailMaxColumnWidth;
                 return;
             }
 
@@ -552,7 +549,7 @@ namespace Copy2Call
             }
 
             minWidth = DynamicGridDefaultMinColumnWidth;
-            maxWidth = 380;
+            maxWidth = DynamicGridDefaultMaxColumnWidth;
         }
 
         /// <summary>
@@ -574,7 +571,7 @@ namespace Copy2Call
         {
             Padding padding = column.DefaultCellStyle.Padding;
             int paddingWidth = padding.Left + padding.Right;
-            return Math.Max(16, paddingWidth + 4);
+            return Math.Max(DynamicGridColumnPadding, paddingWidth + 4);
         }
 
         /// <summary>

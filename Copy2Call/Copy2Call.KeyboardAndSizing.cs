@@ -482,7 +482,7 @@ namespace Copy2Call
         {
             int settingsButtonAreaWidth = Math.Max(12, panel12.ClientSize.Width - btnSettingsOld.Right);
             int railWidth = TopBandExtensionLeft + panelAddExts.Width;
-            int brandBlockWidth = TopBandBrandLeftGap + 340 + 16 + 340;
+            int brandBlockWidth = TopBandBrandLeftGap + TopBandBrandMinWidth + TopBandBrandRightGap + TopBandOctopusMinWidth;
             int minimumTopWidth =
                 Math.Max(btnHistoryTab.Right, railWidth) +
                 brandBlockWidth +
@@ -496,7 +496,7 @@ namespace Copy2Call
 
         /// <summary>
         /// Adds up the footer's four icon panels and the preferred widths of their link labels. To
-        /// that it adds a gap of 8 after each icon, three TopBandBrandLeftGap gaps between the four
+        /// that it adds a gap of 8 after each icon, three 18-pixel gaps between the four
         /// items, the call indicator, the dark panel when it is visible, and 16 on each side. With
         /// icons of 20, labels of 80, a gap of 10, an indicator of 24 and the dark panel hidden,
         /// the total is 16+400+32+30+24+0+16 = 518.
@@ -505,7 +505,7 @@ namespace Copy2Call
         {
             int footerLeftPadding = 16;
             int footerBrandGap = 8;
-            int footerItemGap = TopBandBrandLeftGap;
+            int footerItemGap = 18;
             int callIndicatorWidth = HistoryCallIconSize;
             // The panels and labels are paired by position, so both arrays must keep the same
             // length and order.
@@ -544,12 +544,12 @@ namespace Copy2Call
                 }
             }
 
-            if (grid.Rows.Count > 10)
+            if (grid.Rows.Count > PreferredVisibleGridRows)
             {
                 contentWidth += SystemInformation.VerticalScrollBarWidth;
             }
 
-            return contentWidth + 12;
+            return contentWidth + GridHorizontalScrollbarGuardWidth;
         }
 
         /// <summary>
@@ -564,8 +564,8 @@ namespace Copy2Call
 
         /// <summary>
         /// Horizontal space around the grid. It uses the width difference between the tab control
-        /// and the grid's tab page, but only when that difference is between 8 and
-        /// TopBandExtensionButtonHeight. Otherwise it falls back to 8. The width of panel1 is added
+        /// and the grid's tab page, but only when that difference is between 8 and 32.
+        /// Otherwise it falls back to 8. The width of panel1 is added
         /// when that panel is shown.
         /// </summary>
         private int GetStableGridHorizontalChromeWidth(DataGridView grid)
@@ -575,7 +575,7 @@ namespace Copy2Call
             if (gridTabPage != null && tabPages != null)
             {
                 int tabChromeWidth = tabPages.Width - gridTabPage.Width;
-                if (tabChromeWidth >= 8 && tabChromeWidth <= TopBandExtensionButtonHeight)
+                if (tabChromeWidth >= 8 && tabChromeWidth <= 32)
                 {
                     tabLeftPadding = tabChromeWidth;
                 }
@@ -647,7 +647,7 @@ namespace Copy2Call
         {
             int headerHeight = grid.ColumnHeadersVisible ? grid.ColumnHeadersHeight : 0;
             int rowHeight = GetGridDataRowHeight(grid);
-            int tenRowsHeight = headerHeight + (10 * rowHeight);
+            int tenRowsHeight = headerHeight + (PreferredVisibleGridRows * rowHeight);
 
             return gridChromeHeight + tenRowsHeight;
         }
@@ -821,7 +821,7 @@ namespace Copy2Call
             searchHost.BorderStyle = BorderStyle.FixedSingle;
             searchHost.Margin = new Padding(0);
             searchHost.Padding = new Padding(4, 1, 0, 0);
-            searchHost.Size = new Size(SearchFieldWidth, 26);
+            searchHost.Size = new Size(SearchFieldWidth, SearchFieldHeight);
 
             Panel textHost = new Panel();
             textHost.BackColor = Color.White;
@@ -865,7 +865,7 @@ namespace Copy2Call
             searchHostItem.AutoSize = false;
             searchHostItem.Margin = new Padding(0, 5, 0, 5);
             searchHostItem.Padding = new Padding(0);
-            searchHostItem.Size = new Size(SearchFieldWidth, 26);
+            searchHostItem.Size = new Size(SearchFieldWidth, SearchFieldHeight);
             // The hosting item has AutoSize off and a fixed size, so it keeps the SearchFieldWidth
             // by 26 size rather than measuring its content.
             searchStrip.Items.Add(searchHostItem);

@@ -2277,7 +2277,7 @@ namespace Copy2Call
             section.Font = SettingsTitleFont;
             section.ForeColor = SettingsDarkBlue;
             section.BackColor = SettingsCardBack;
-            section.Padding = new Padding(SourceModeFieldGap, 20, SourceModeFieldGap, 12);
+            section.Padding = new Padding(14, 20, 14, 12);
         }
 
         private void PlaceTextRow(GroupBox parent, Label label, TextBox textBox, Int32 y, String caption, Boolean numeric)
@@ -2630,7 +2630,7 @@ namespace Copy2Call
         {
             this.panel2.Height = 72;
             this.panel2.BackColor = SettingsBackground;
-            this.panel2.Padding = new Padding(18, 16, 18, SourceModeFieldGap);
+            this.panel2.Padding = new Padding(18, 16, 18, 14);
 
             if (!this.panel2.Controls.Contains(this.btnHelp))
             {
