@@ -249,10 +249,10 @@ namespace Copy2Call
         }
 
         /// <summary>
-        /// Places the four icon-panel and link groups in one row, left to right, starting at
-        /// TopBandOctopusFilterGap. Each link sits after its panel with a padding, and each group
-        /// is followed by a gap. The gap is reduced first and the padding second, and only when the
-        /// preferred spacing does not fit. The 26 pixels appear in every width sum as a fixed
+        /// Places the four icon-panel and link groups in one row, left to right, starting at 20.
+        /// Each link sits after its panel with a padding, and each group is followed by a gap.
+        /// The gap is reduced first and the padding second, and only when the preferred spacing
+        /// does not fit. The 26 pixels appear in every width sum as a fixed
         /// reserve.
         /// </summary>
         private void LayoutFooterContactGroups()
@@ -271,7 +271,7 @@ namespace Copy2Call
                 footerWidth = panel4.ClientSize.Width;
             }
 
-            int availableWidth = footerWidth - TopBandOctopusFilterGap;
+            int availableWidth = footerWidth - 20;
             if (availableWidth <= 0)
             {
                 return;
@@ -307,7 +307,7 @@ namespace Copy2Call
                 actualPanelPadding = Math.Max(8, remainingWidth / panels.Length);
             }
 
-            int x = TopBandOctopusFilterGap;
+            int x = 20;
             for (int i = 0; i < panels.Length; i++)
             {
                 var panel = panels[i];
@@ -464,10 +464,10 @@ namespace Copy2Call
             {
                 return;
             }
-        // The two locals hold different values: companyname is the email or secondary text passed
+        // The two locals hold different values: email is the email or secondary text passed
         // to LogCall, and CompanyName is the directory entry's company name, passed as the last
         // argument.
-        string companyname = "";
+        string email = "";
         string CompanyName = "";
 
             // Only the hangup of the tracked channel itself is logged. Hangups of other legs of
@@ -482,28 +482,28 @@ namespace Copy2Call
                     
                     // The display name starts as the connected line name and is kept when neither
                     // number group below matches.
-                    string sx = e.ConnectedLineName;
+                    string displayName = e.ConnectedLineName;
                     var userX = FindUserByNumber(e.Connectedlinenum);
                     if (userX.CompanyName != "")
                     {
                         CompanyName = userX.CompanyName;
                     }
                     // A personal number (mobile, home or second home) takes priority when the
-                    // entry has a full name, and its email goes in the companyname slot. A company
+                    // entry has a full name, and its email goes with it. A company
                     // or business number uses the company name instead. The stored numbers are
                     // stripped to digits but compared with the event number as it arrives, so for
                     // example "+1 555-0102" matches only "15550102". Primary and other numbers are
                     // not checked here, even though FindUserByNumber can match on them.
                     if (((!string.IsNullOrEmpty(userX.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.MobileTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum)) && userX.FullName != "")
                     {
-                        sx = userX.FullName;
-                        companyname = userX.Email;
+                        displayName = userX.FullName;
+                        email = userX.Email;
                     } else if ((!string.IsNullOrEmpty(userX.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.CompanyTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum))
                     {
                         if (userX.CompanyName != "")
                         {
-                            sx = userX.CompanyName;
-                            companyname = "";
+                            displayName = userX.CompanyName;
+                            email = "";
                         }
                     }
 
@@ -512,11 +512,11 @@ namespace Copy2Call
                     // cause text says.
                     if (e.ChannelStateDesc.ToLower() == "up")
                     {
-                        LogCall(sx, e.Connectedlinenum, companyname, "In", true, CompanyName);
+                        LogCall(displayName, e.Connectedlinenum, email, "In", true, CompanyName);
                     }
                     else
                     {
-                        LogCall(sx, e.Connectedlinenum, companyname, "In", false, CompanyName);
+                        LogCall(displayName, e.Connectedlinenum, email, "In", false, CompanyName);
                     }
 
                 }
@@ -525,7 +525,7 @@ namespace Copy2Call
                     // Second case: no originate was recorded, so the call is logged as outgoing to
                     // the number in the channel's exten attribute. The name starts empty because
                     // there is no connected line name to fall back on.
-                    string sx = "";
+                    string displayName = "";
                     var userX = FindUserByNumber(e.Connectedlinenum);
                     if (userX.CompanyName != "")
                     {
@@ -533,15 +533,15 @@ namespace Copy2Call
                     }
                     if (((!string.IsNullOrEmpty(userX.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.MobileTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum)) && userX.FullName != "")
                     {
-                        sx = userX.FullName;
-                        companyname = userX.Email;
+                        displayName = userX.FullName;
+                        email = userX.Email;
                     }
                     else if ((!string.IsNullOrEmpty(userX.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.CompanyTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum))
                     {
                         if (userX.CompanyName != "")
                         {
-                            sx = userX.CompanyName;
-                            companyname = "";
+                            displayName = userX.CompanyName;
+                            email = "";
                         }
                     }
                     
@@ -551,18 +551,18 @@ namespace Copy2Call
                     // regardless of which number matched.
                     if (e.ChannelStateDesc.ToLower()+"-"+e.CauseTxt.ToLower() == "up-normal clearing")
                     {
-                        LogCall(sx, currChannel.Attributes["exten"], userX.Email, "Out", true,CompanyName);
+                        LogCall(displayName, currChannel.Attributes["exten"], userX.Email, "Out", true,CompanyName);
                     }
                     else
                     {
-                        LogCall(sx, currChannel.Attributes["exten"], userX.Email, "Out", false, CompanyName);
+                        LogCall(displayName, currChannel.Attributes["exten"], userX.Email, "Out", false, CompanyName);
                     }
                 }
                 else
                 {
                     // Third case: a recorded originate supplies the dialed number, which is used
                     // both for the directory lookup and as the logged number.
-                    string sx = "";
+                    string displayName = "";
                     var userX = FindUserByNumber(currOriginate.Exten);
                     if (userX.CompanyName != "")
                     {
@@ -570,15 +570,15 @@ namespace Copy2Call
                     }
                     if (((!string.IsNullOrEmpty(userX.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.MobileTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber2, @"[^0-9]", "") == currOriginate.Exten)) && userX.FullName != "")
                     {
-                        sx = userX.FullName;
-                        companyname = userX.Email;
+                        displayName = userX.FullName;
+                        email = userX.Email;
                     }
                     else if ((!string.IsNullOrEmpty(userX.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.CompanyTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber2, @"[^0-9]", "") == currOriginate.Exten))
                     {
                         if (userX.CompanyName != "")
                         {
-                            sx = userX.CompanyName;
-                            companyname = "";
+                            displayName = userX.CompanyName;
+                            email = "";
                         }
                     }
 
@@ -588,15 +588,15 @@ namespace Copy2Call
                     // are looked at.
                     if (e.Connectedlinenum == e.CallerIdNum)
                     {
-                        LogCall(sx, currOriginate.Exten, userX.Email, "Out", false,  CompanyName);
+                        LogCall(displayName, currOriginate.Exten, userX.Email, "Out", false,  CompanyName);
                     }
                     else if (e.ChannelStateDesc.ToLower() + "-" + e.CauseTxt.ToLower() == "up-normal clearing")
                     {
-                        LogCall(sx, currOriginate.Exten, userX.Email, "Out", true, CompanyName);
+                        LogCall(displayName, currOriginate.Exten, userX.Email, "Out", true, CompanyName);
                     }
                     else
                     {
-                        LogCall(sx, currOriginate.Exten, userX.Email, "Out", false, CompanyName);
+                        LogCall(displayName, currOriginate.Exten, userX.Email, "Out", false, CompanyName);
                     }
                 }
                 // Clearing the tracked channel, originate and related fields here keeps the next

@@ -461,9 +461,9 @@ namespace Copy2Call
 
             }
             else//przeszukanie wglab
-                foreach (Microsoft.Office.Interop.Outlook.MAPIFolder folder1 in folder.Folders)
+                foreach (Microsoft.Office.Interop.Outlook.MAPIFolder subfolder in folder.Folders)
             {
-                    folderString += GetFoldersAsText(folder1);
+                    folderString += GetFoldersAsText(subfolder);
                 }
             return folderString;
         }

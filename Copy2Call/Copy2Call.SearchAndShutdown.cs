@@ -42,15 +42,13 @@ namespace Copy2Call
             if (Properties.Settings.Default.useOutlook && LocalDirectory != null)
             {
 
-                List<OutlookDirectoryEntry> foundMobileList = new List<OutlookDirectoryEntry>();
-                List<OutlookDirectoryEntry> foundMobileList1 = new List<OutlookDirectoryEntry>();
                 if (!string.IsNullOrEmpty(connectedlinenum))
                 {
 
                     // The first pass checks all eight phone fields of each entry. An entry matches
                     // as soon as the digits of any one field equal the number's digits, and empty
                     // fields are skipped rather than compared.
-                    List<OutlookDirectoryEntry> xx = LocalDirectory
+                    List<OutlookDirectoryEntry> anyPhoneMatches = LocalDirectory
                         .Where(
                         delegate (OutlookDirectoryEntry x)
                         {
@@ -100,7 +98,7 @@ namespace Copy2Call
 
                     // The second pass applies the same digit comparison to only the company field
                     // and the two business fields.
-                    List<OutlookDirectoryEntry> yy = LocalDirectory
+                    List<OutlookDirectoryEntry> companyPhoneMatches = LocalDirectory
                         .Where(
                         delegate (OutlookDirectoryEntry x)
                         {
@@ -124,8 +122,8 @@ namespace Copy2Call
                             return false;
                         }).ToList();
 
-                    if (xx.Count > 0) foundName = xx[0].FullName ?? "";
-                    if (yy.Count > 0 && !string.IsNullOrEmpty(yy[0].CompanyName)) foundName = yy[0].CompanyName;
+                    if (anyPhoneMatches.Count > 0) foundName = anyPhoneMatches[0].FullName ?? "";
+                    if (companyPhoneMatches.Count > 0 && !string.IsNullOrEmpty(companyPhoneMatches[0].CompanyName)) foundName = companyPhoneMatches[0].CompanyName;
                 }
             }
         return foundName;
@@ -693,7 +691,6 @@ namespace Copy2Call
                 return;
             }
 
-            List<OutlookDirectoryEntry> forWork = new List<OutlookDirectoryEntry>();
             List<OutlookDirectoryEntry> output = source;
 
             if (!string.IsNullOrEmpty(filter))

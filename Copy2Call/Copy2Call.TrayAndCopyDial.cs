@@ -85,7 +85,7 @@ namespace Copy2Call
             Microsoft.Office.Interop.Outlook.MAPIFolder storeRoot = null;
             // Counts the stores whose display name matched the usedAccounts setting, for the
             // result log only.
-            int activeFolders = 0;
+            int selectedStores = 0;
             try
             {
                 using (StartupDiagnostic.Stage("outlook_accounts_and_contact_enumeration"))
@@ -123,7 +123,7 @@ namespace Copy2Call
                     {
                         // Only stores whose display name is in the usedAccounts setting are
                         // scanned for contacts; the other stores still appear in OutlookAccounts.
-                        activeFolders++;
+                        selectedStores++;
                         // looking into the Store sub folders
                         folders = CurrentStore.GetRootFolder().Folders;
                         // Office COM collections are indexed from 1, so the loop runs i = 1
@@ -168,7 +168,7 @@ namespace Copy2Call
                 // this point on the success path.
                 StartupDiagnostic.Log(
                     "outlook_contact_enumeration_result",
-                    "selectedStoresCount=" + activeFolders.ToString() +
+                    "selectedStoresCount=" + selectedStores.ToString() +
                     "; outlookAccountsCount=" + (OutlookAccounts?.Count ?? 0).ToString() +
                     "; contactItemsCount=" + (listOfContacts?.Count ?? 0).ToString());
             }
@@ -218,10 +218,10 @@ namespace Copy2Call
                 // are not visited.
                 while (currentFolder.Folders.Count != 0)
                 {
-                    var tmpF = currentFolder.Folders;
+                    var childFolders = currentFolder.Folders;
                     Marshal.ReleaseComObject(currentFolder);
                     // Index 1 is the first child, because the COM collection starts at 1.
-                    currentFolder = tmpF[1];
+                    currentFolder = childFolders[1];
                 }
                 folderContacts = currentFolder.Items;
                 Marshal.ReleaseComObject(currentFolder);
@@ -328,7 +328,7 @@ namespace Copy2Call
 
                     // The row header width is fixed at 44 pixels before the action columns are
                     // styled, which may draw into that area.
-                    outlookGridView.RowHeadersWidth = 44;
+                    outlookGridView.RowHeadersWidth = GridRowHeaderWidth;
                     StyleOutlookGridActionColumns();
 
                     // Sorting by full name runs on every call, even when the layout is kept, so
@@ -399,9 +399,9 @@ namespace Copy2Call
             // check if in options to enable the OL directory refresh every X time
             if (Settings.Default.enableOLRefresh == true)
             {
-                // The interval is recalculated on every call as OLRefreshTime ×
-                // PendingOutgoingWindowSeconds × 1000 ms.
-                timer2.Interval = (Settings.Default.OLRefreshTime * PendingOutgoingWindowSeconds * 1000);
+                // The interval is recalculated on every call as OLRefreshTime minutes ×
+                // 60 × 1000 ms.
+                timer2.Interval = (Settings.Default.OLRefreshTime * 60 * 1000);
                 timer2.Enabled = true;
             }
             StartupDiagnostic.Log("outlook_auto_refresh_timer", "enabled=" + timer2.Enabled.ToString() + "; intervalMs=" + timer2.Interval.ToString());
@@ -447,7 +447,7 @@ namespace Copy2Call
                 // Saved filter state is loaded before the columns are styled and ordered, and the
                 // filter toggle styles are updated only at the end, once the grid is laid out.
                 LoadHistoryFilterStateFromSettings();
-                historyGridView.RowHeadersWidth = 44;
+                historyGridView.RowHeadersWidth = GridRowHeaderWidth;
                 StyleHistoryGridActionColumns();
                 SetHistoryColumnOrder();
                 using (StartupDiagnostic.Stage("history_dynamic_column_widths"))
@@ -672,7 +672,7 @@ namespace Copy2Call
                 if (WindowState != FormWindowState.Minimized && IsHandleCreated)
                 {
                     // hide with a diagonal slide
-                    animated = AnimateWindow(Handle, TrayHideAnimationMs, 0x00050005);
+                    animated = AnimateWindow(Handle, TrayHideAnimationMs, AW_HIDE | AW_SLIDE | AW_HOR_POSITIVE | AW_VER_POSITIVE);
                 }
 
                 // The animation may already have hidden the window, so Hide is called only if it
@@ -1113,7 +1113,7 @@ namespace Copy2Call
                 return false;
             }
 
-            if ((DateTime.Now - pendingOutgoingCall.StartedAt).TotalSeconds > 60)
+            if ((DateTime.Now - pendingOutgoingCall.StartedAt).TotalSeconds > PendingOutgoingWindowSeconds)
             {
                 StartupDiagnostic.Log("pending_outgoing_expired", "source=" + pendingOutgoingCall.Source);
                 ClearPendingOutgoingCall();

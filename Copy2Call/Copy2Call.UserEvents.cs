@@ -78,19 +78,19 @@ namespace Copy2Call
             var gridViewSender = (DataGridView)sender;
             // The row's DefaultCellStyle is changed before painting, so each row's color follows
             // its current IsAnswered value every time it is painted.
-            DataGridViewCellStyle r = gridViewSender.Rows[e.RowIndex].DefaultCellStyle;            
+            DataGridViewCellStyle rowStyle = gridViewSender.Rows[e.RowIndex].DefaultCellStyle;            
             // The value is compared as lowercase text, so a boolean True (text "True") and a
             // string "true" both count as answered.
             if (gridViewSender.Rows[e.RowIndex].Cells["IsAnswered"].Value.ToString().ToLower() == "true")
             {
-                r.BackColor = GridHistoryAnswered;
+                rowStyle.BackColor = GridHistoryAnswered;
             }
             else
             {
-                r.BackColor = GridHistoryNotAnswered;
+                rowStyle.BackColor = GridHistoryNotAnswered;
             }
-            r.SelectionBackColor = GridSelectedBlue;
-            r.SelectionForeColor = Color.White;
+            rowStyle.SelectionBackColor = GridSelectedBlue;
+            rowStyle.SelectionForeColor = Color.White;
 		}
 
 		private void ProcessDataGridEvent(DataGridViewCellEventArgs e, DataGridView senderGrid, DataGridViewCell cell)
@@ -106,8 +106,7 @@ namespace Copy2Call
 				else
 				{
 					{
-						string num = cell.Value.ToString();
-						DialNumber(num, DialSourceGrid);
+						DialNumber(cell.Value.ToString(), DialSourceGrid);
 					}
 				}
 			}
@@ -136,15 +135,15 @@ namespace Copy2Call
 		{
 			var outlookKey = Registry.LocalMachine.OpenSubKey(
 						@"Software\microsoft\windows\currentversion\app paths\OUTLOOK.EXE");
-			var o = outlookKey == null ? null : (string)outlookKey.GetValue(
+			var outlookPath = outlookKey == null ? null : (string)outlookKey.GetValue(
 						"Path");
 
-			if (o != null)
+			if (outlookPath != null)
 			{
                 var proc = new Process();
                 // The Path value is joined to the executable name directly, so it must already end
                 // with a directory separator.
-                proc.StartInfo.FileName = o + "OUTLOOK.EXE";
+                proc.StartInfo.FileName = outlookPath + "OUTLOOK.EXE";
                 // /c ipm.note opens a new mail item and /m fills the recipient; double quotes are
                 // removed so the address cannot close the quoted argument, and a null address
                 // becomes empty.
@@ -272,9 +271,8 @@ namespace Copy2Call
 					break;
 				case "menuItemRedial":
 					{
-						string num = selectedPhoneNum;
-						if (num != "")
-							DialNumber(VerifyPhoneNum(num), DialSourceRedial);
+						if (selectedPhoneNum != "")
+							DialNumber(VerifyPhoneNum(selectedPhoneNum), DialSourceRedial);
 						break;
 					}
 			}
@@ -522,9 +520,8 @@ namespace Copy2Call
 					break;
 				case "menuItemOLDial":
 					{
-						string num = selectedPhoneForDial;
-						if (num != "")
-							DialNumber(VerifyPhoneNum(num), DialSourceContextMenu);
+						if (selectedPhoneForDial != "")
+							DialNumber(VerifyPhoneNum(selectedPhoneForDial), DialSourceContextMenu);
 						break;
 					}
 			}

@@ -170,11 +170,11 @@ namespace Copy2Call
         /// error balloon.
         /// </summary>
         private const int ExternalDialMaxAttempts = 45;
+        private PendingOutgoingCall pendingOutgoingCall;
         /// <summary>
         /// Seconds value for the pending outgoing call window, kept beside the pending outgoing
         /// call state.
         /// </summary>
-        private PendingOutgoingCall pendingOutgoingCall;
         private const int PendingOutgoingWindowSeconds = 60;
         /// <summary>
         /// Source tags passed to DialNumber together with the number, so each dial carries where it
@@ -450,8 +450,6 @@ namespace Copy2Call
             // point.
             UpdateTrayIconState(false);
             astTrayNotify.MouseClick += new MouseEventHandler(astTrayNotify_MouseClick);
-
-            Properties.Settings config = Properties.Settings.Default;
 
             using (StartupDiagnostic.Stage("environment_variables_load")) {
                 LoadEnvironmentVariables();

@@ -909,8 +909,7 @@ namespace Copy2Call
         /// </summary>
         private static string DescribeLegacyIgnoredFile(string path)
         {
-            string existing = DescribeFile(path);
-            return existing + "; active=False; mode=ignored-json-only";
+            return DescribeFile(path) + "; active=False; mode=ignored-json-only";
         }
 
         private static string SummarizeOutlookFields(OutlookFieldsConfigSection fields)
@@ -1058,9 +1057,7 @@ namespace Copy2Call
             {
                 Directory.CreateDirectory(UnifiedConfigService.LogsRoot);
                 string path = Path.Combine(UnifiedConfigService.LogsRoot, "SettingsSaveTrace.log");
-                var safeLines = lines.ToArray();
-
-                string text = string.Join(Environment.NewLine, safeLines) + Environment.NewLine;
+                string text = string.Join(Environment.NewLine, lines.ToArray()) + Environment.NewLine;
                 // Makes up to five attempts with 50 ms pauses, for about 200 ms of retrying. On
                 // the fifth IOException the exception is rethrown to the caller. Other exception
                 // types are not caught and propagate immediately.

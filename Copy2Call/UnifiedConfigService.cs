@@ -144,7 +144,7 @@ namespace Copy2Call
                 // sources, last auto-check, auto-seed flag, creation time, the UI and Directory
                 // sections) come out at defaults until the next call restores them. Startup and
                 // Protocol are recomputed from StartupShortcutHelper.
-                cachedConfig = BuildConfigFromSettingsDictionary(data, previousMigrated, false, LoadCurrentAppSettings());
+                cachedConfig = BuildConfigFromSettingsDictionary(data, previousMigrated, false, GetDefaultAppSettings());
                 // Must run after the rebuild and before SaveConfig; without it every settings save
                 // would reset the fields listed above.
                 PreserveStableMetadata(cachedConfig, currentConfig);
@@ -576,7 +576,7 @@ namespace Copy2Call
             ApplyInternalJsonOnlyDefaults(settings);
             ApplyEnvironmentInitialDefaults(settings);
             AsteriskSecretStore.EnsureStandardPasswordSeeded();
-            return BuildConfigFromSettingsDictionary(settings, migratedFrom, false, LoadCurrentAppSettings());
+            return BuildConfigFromSettingsDictionary(settings, migratedFrom, false, GetDefaultAppSettings());
         }
 
         /// <summary>
@@ -1260,7 +1260,7 @@ namespace Copy2Call
         /// <summary>
         /// A fixed table, not read from any file; this class uses only its three directory keys.
         /// </summary>
-        private static Dictionary<string, string> LoadCurrentAppSettings()
+        private static Dictionary<string, string> GetDefaultAppSettings()
         {
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
