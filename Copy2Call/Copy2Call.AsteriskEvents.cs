@@ -483,10 +483,10 @@ namespace Copy2Call
                     // The display name starts as the connected line name and is kept when neither
                     // number group below matches.
                     string displayName = e.ConnectedLineName;
-                    var userX = FindUserByNumber(e.Connectedlinenum);
-                    if (userX.CompanyName != "")
+                    var contact = FindUserByNumber(e.Connectedlinenum);
+                    if (contact.CompanyName != "")
                     {
-                        CompanyName = userX.CompanyName;
+                        CompanyName = contact.CompanyName;
                     }
                     // A personal number (mobile, home or second home) takes priority when the
                     // entry has a full name, and its email goes with it. A company
@@ -494,15 +494,15 @@ namespace Copy2Call
                     // stripped to digits but compared with the event number as it arrives, so for
                     // example "+1 555-0102" matches only "15550102". Primary and other numbers are
                     // not checked here, even though FindUserByNumber can match on them.
-                    if (((!string.IsNullOrEmpty(userX.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.MobileTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum)) && userX.FullName != "")
+                    if (((!string.IsNullOrEmpty(contact.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.MobileTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.HomeTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(contact.HomeTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum)) && contact.FullName != "")
                     {
-                        displayName = userX.FullName;
-                        email = userX.Email;
-                    } else if ((!string.IsNullOrEmpty(userX.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.CompanyTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum))
+                        displayName = contact.FullName;
+                        email = contact.Email;
+                    } else if ((!string.IsNullOrEmpty(contact.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.CompanyTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.BusinessTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(contact.BusinessTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum))
                     {
-                        if (userX.CompanyName != "")
+                        if (contact.CompanyName != "")
                         {
-                            displayName = userX.CompanyName;
+                            displayName = contact.CompanyName;
                             email = "";
                         }
                     }
@@ -526,21 +526,21 @@ namespace Copy2Call
                     // the number in the channel's exten attribute. The name starts empty because
                     // there is no connected line name to fall back on.
                     string displayName = "";
-                    var userX = FindUserByNumber(e.Connectedlinenum);
-                    if (userX.CompanyName != "")
+                    var contact = FindUserByNumber(e.Connectedlinenum);
+                    if (contact.CompanyName != "")
                     {
-                        CompanyName = userX.CompanyName;
+                        CompanyName = contact.CompanyName;
                     }
-                    if (((!string.IsNullOrEmpty(userX.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.MobileTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum)) && userX.FullName != "")
+                    if (((!string.IsNullOrEmpty(contact.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.MobileTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.HomeTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(contact.HomeTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum)) && contact.FullName != "")
                     {
-                        displayName = userX.FullName;
-                        email = userX.Email;
+                        displayName = contact.FullName;
+                        email = contact.Email;
                     }
-                    else if ((!string.IsNullOrEmpty(userX.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.CompanyTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum))
+                    else if ((!string.IsNullOrEmpty(contact.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.CompanyTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.BusinessTelephoneNumber, @"[^0-9]", "") == e.Connectedlinenum) || (!string.IsNullOrEmpty(contact.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(contact.BusinessTelephoneNumber2, @"[^0-9]", "") == e.Connectedlinenum))
                     {
-                        if (userX.CompanyName != "")
+                        if (contact.CompanyName != "")
                         {
-                            displayName = userX.CompanyName;
+                            displayName = contact.CompanyName;
                             email = "";
                         }
                     }
@@ -551,11 +551,11 @@ namespace Copy2Call
                     // regardless of which number matched.
                     if (e.ChannelStateDesc.ToLower()+"-"+e.CauseTxt.ToLower() == "up-normal clearing")
                     {
-                        LogCall(displayName, currChannel.Attributes["exten"], userX.Email, "Out", true,CompanyName);
+                        LogCall(displayName, currChannel.Attributes["exten"], contact.Email, "Out", true,CompanyName);
                     }
                     else
                     {
-                        LogCall(displayName, currChannel.Attributes["exten"], userX.Email, "Out", false, CompanyName);
+                        LogCall(displayName, currChannel.Attributes["exten"], contact.Email, "Out", false, CompanyName);
                     }
                 }
                 else
@@ -563,21 +563,21 @@ namespace Copy2Call
                     // Third case: a recorded originate supplies the dialed number, which is used
                     // both for the directory lookup and as the logged number.
                     string displayName = "";
-                    var userX = FindUserByNumber(currOriginate.Exten);
-                    if (userX.CompanyName != "")
+                    var contact = FindUserByNumber(currOriginate.Exten);
+                    if (contact.CompanyName != "")
                     {
-                        CompanyName= userX.CompanyName;
+                        CompanyName= contact.CompanyName;
                     }
-                    if (((!string.IsNullOrEmpty(userX.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.MobileTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.HomeTelephoneNumber2, @"[^0-9]", "") == currOriginate.Exten)) && userX.FullName != "")
+                    if (((!string.IsNullOrEmpty(contact.MobileTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.MobileTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(contact.HomeTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.HomeTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(contact.HomeTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(contact.HomeTelephoneNumber2, @"[^0-9]", "") == currOriginate.Exten)) && contact.FullName != "")
                     {
-                        displayName = userX.FullName;
-                        email = userX.Email;
+                        displayName = contact.FullName;
+                        email = contact.Email;
                     }
-                    else if ((!string.IsNullOrEmpty(userX.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.CompanyTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(userX.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(userX.BusinessTelephoneNumber2, @"[^0-9]", "") == currOriginate.Exten))
+                    else if ((!string.IsNullOrEmpty(contact.CompanyTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.CompanyTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(contact.BusinessTelephoneNumber) && System.Text.RegularExpressions.Regex.Replace(contact.BusinessTelephoneNumber, @"[^0-9]", "") == currOriginate.Exten) || (!string.IsNullOrEmpty(contact.BusinessTelephoneNumber2) && System.Text.RegularExpressions.Regex.Replace(contact.BusinessTelephoneNumber2, @"[^0-9]", "") == currOriginate.Exten))
                     {
-                        if (userX.CompanyName != "")
+                        if (contact.CompanyName != "")
                         {
-                            displayName = userX.CompanyName;
+                            displayName = contact.CompanyName;
                             email = "";
                         }
                     }
@@ -588,15 +588,15 @@ namespace Copy2Call
                     // are looked at.
                     if (e.Connectedlinenum == e.CallerIdNum)
                     {
-                        LogCall(displayName, currOriginate.Exten, userX.Email, "Out", false,  CompanyName);
+                        LogCall(displayName, currOriginate.Exten, contact.Email, "Out", false,  CompanyName);
                     }
                     else if (e.ChannelStateDesc.ToLower() + "-" + e.CauseTxt.ToLower() == "up-normal clearing")
                     {
-                        LogCall(displayName, currOriginate.Exten, userX.Email, "Out", true, CompanyName);
+                        LogCall(displayName, currOriginate.Exten, contact.Email, "Out", true, CompanyName);
                     }
                     else
                     {
-                        LogCall(displayName, currOriginate.Exten, userX.Email, "Out", false, CompanyName);
+                        LogCall(displayName, currOriginate.Exten, contact.Email, "Out", false, CompanyName);
                     }
                 }
                 // Clearing the tracked channel, originate and related fields here keeps the next
@@ -723,7 +723,7 @@ namespace Copy2Call
         /// </summary>
         private OutlookDirectoryEntry FindUserByNumber(string connectedlinenum)
         {
-            OutlookDirectoryEntry userX = new OutlookDirectoryEntry();
+            OutlookDirectoryEntry contact = new OutlookDirectoryEntry();
 
             if (Settings.Default.useOutlook && LocalDirectory != null)
             {
@@ -748,10 +748,10 @@ namespace Copy2Call
 
                 if (filteredUsers.Count > 0)
                 {
-                    userX = filteredUsers[0];
+                    contact = filteredUsers[0];
                 }
             }
-            return userX;
+            return contact;
         }
     }
 }

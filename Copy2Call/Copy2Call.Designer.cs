@@ -69,7 +69,7 @@ namespace Copy2Call
             this.rbExt2 = new RadioButton();
             this.rbExt3 = new RadioButton();
             this.rbExt4 = new RadioButton();
-            this.btnSettingsOld = new Button();
+            this.btnSettings = new Button();
             this.grpExt = new GroupBox();
             this.panel6 = new Panel();
             this.panel4 = new Panel();
@@ -206,17 +206,17 @@ namespace Copy2Call
                 this.panelAddExts.Controls.Add(extensionButton);
             }
 
-            this.btnSettingsOld.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            this.btnSettingsOld.FlatStyle = FlatStyle.Flat;
-            this.btnSettingsOld.FlatAppearance.BorderColor = brandDarkBlue;
-            this.btnSettingsOld.Font = buttonFont;
-            this.btnSettingsOld.ForeColor = brandDarkBlue;
-            this.btnSettingsOld.Location = new Point(860, 4);
-            this.btnSettingsOld.Name = "btnSettingsOld";
-            this.btnSettingsOld.Size = new Size(92, 44);
-            this.btnSettingsOld.TabIndex = 3;
-            this.btnSettingsOld.Text = "Settings";
-            this.btnSettingsOld.Click += new System.EventHandler(this.BtnSettings_Click);
+            this.btnSettings.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            this.btnSettings.FlatStyle = FlatStyle.Flat;
+            this.btnSettings.FlatAppearance.BorderColor = brandDarkBlue;
+            this.btnSettings.Font = buttonFont;
+            this.btnSettings.ForeColor = brandDarkBlue;
+            this.btnSettings.Location = new Point(860, 4);
+            this.btnSettings.Name = "btnSettings";
+            this.btnSettings.Size = new Size(92, 44);
+            this.btnSettings.TabIndex = 3;
+            this.btnSettings.Text = "Settings";
+            this.btnSettings.Click += new System.EventHandler(this.BtnSettings_Click);
 
             this.grpExt.Name = "grpExt";
             this.grpExt.Text = "Extension";
@@ -228,7 +228,7 @@ namespace Copy2Call
             this.panel12.Controls.Add(this.btnOutlookTab);
             this.panel12.Controls.Add(this.btnHistoryTab);
             this.panel12.Controls.Add(this.panelAddExts);
-            this.panel12.Controls.Add(this.btnSettingsOld);
+            this.panel12.Controls.Add(this.btnSettings);
             this.panel12.Controls.Add(this.grpExt);
             this.panel12.Controls.Add(this.panel6);
 

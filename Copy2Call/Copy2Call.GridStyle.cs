@@ -48,7 +48,7 @@ namespace Copy2Call
             // + 340 + 16 = 776. Because of this, LayoutTopBandBrand always finds at least 340 px
             // when the preview is visible.
             int previewSlotStartX = Math.Max(Math.Max(panelAddExts.Right + TopBandOctopusMargin, historyFilterPanel.Right + TopBandOctopusFilterGap), brandSlotStartX + TopBandBrandMinWidth + TopBandBrandRightGap);
-            int availableWidth = btnSettingsOld.Left - TopBandOctopusConfigGap - previewSlotStartX;
+            int availableWidth = btnSettings.Left - TopBandOctopusConfigGap - previewSlotStartX;
             // Height is the smaller of TopBandOctopusVerticalExtent and panel6's height minus 4,
             // and never negative.
             int availableHeight = Math.Min(TopBandOctopusVerticalExtent, Math.Max(0, panel6.Height - 4));
@@ -90,7 +90,7 @@ namespace Copy2Call
             int left = panelAddExts.Right + TopBandBrandLeftGap;
             int rightLimit = octopusPreviewControl != null && octopusPreviewControl.Visible
                 ? octopusPreviewControl.Left - TopBandBrandRightGap
-                : btnSettingsOld.Left - TopBandOctopusConfigGap;
+                : btnSettings.Left - TopBandOctopusConfigGap;
             int width = rightLimit - left;
 
             // Below the 340 px minimum the brand is hidden rather than squeezed.
@@ -108,7 +108,7 @@ namespace Copy2Call
             // The panel and the settings button are raised after the brand so that the brand never
             // covers them.
             panelAddExts.BringToFront();
-            btnSettingsOld.BringToFront();
+            btnSettings.BringToFront();
             topBandBrandControl.Invalidate();
         }
 

@@ -465,7 +465,7 @@ namespace Copy2Call
             int topHeaderMinWidth =
                 Math.Max(btnHistoryTab.Right, railWidth) +
                 8 +
-                btnSettingsOld.Width +
+                btnSettings.Width +
                 16 +
                 12;
 
@@ -480,14 +480,14 @@ namespace Copy2Call
         /// </summary>
         private int GetTopBandMinimumClientWidth()
         {
-            int settingsButtonAreaWidth = Math.Max(12, panel12.ClientSize.Width - btnSettingsOld.Right);
+            int settingsButtonAreaWidth = Math.Max(12, panel12.ClientSize.Width - btnSettings.Right);
             int railWidth = TopBandExtensionLeft + panelAddExts.Width;
             int brandBlockWidth = TopBandBrandLeftGap + TopBandBrandMinWidth + TopBandBrandRightGap + TopBandOctopusMinWidth;
             int minimumTopWidth =
                 Math.Max(btnHistoryTab.Right, railWidth) +
                 brandBlockWidth +
                 TopBandOctopusConfigGap +
-                btnSettingsOld.Width +
+                btnSettings.Width +
                 settingsButtonAreaWidth;
 
             int footerMinWidth = GetFooterMinimumClientWidth();

@@ -817,14 +817,14 @@ namespace Copy2Call
                 return;
             }
 
-            IEnumerable<HistoryDirectoryEntry> outputIQ = sourceIn;
+            IEnumerable<HistoryDirectoryEntry> filteredHistory = sourceIn;
 
             // The filter is compared as typed against the digits of PhoneNum, so it matches a
             // phone only when it is itself digits: "0102" matches "555-0102", "555-0102" matches
             // nothing there. Names are matched case-insensitively.
             if (!String.IsNullOrEmpty(filter))
             {
-                outputIQ = outputIQ
+                filteredHistory = filteredHistory
                     .Where(x =>
                     (!string.IsNullOrEmpty(x.PhoneNum) &&
                     Regex.Replace(x.PhoneNum, @"[^0-9]", "").Contains(filter)) ||
@@ -837,23 +837,23 @@ namespace Copy2Call
             // "In"/"Out". The query runs only when ToList is called below.
             if (historyAnswerFilter == HistoryAnswerFilter.Answered)
             {
-                outputIQ = outputIQ.Where(m => m.IsAnswered.Equals("True"));
+                filteredHistory = filteredHistory.Where(m => m.IsAnswered.Equals("True"));
             }
             else if (historyAnswerFilter == HistoryAnswerFilter.Missed)
             {
-                outputIQ = outputIQ.Where(m => m.IsAnswered.Equals("False"));
+                filteredHistory = filteredHistory.Where(m => m.IsAnswered.Equals("False"));
             }
 
             if (historyDirectionFilter == HistoryDirectionFilter.Incoming)
             {
-                outputIQ = outputIQ.Where(m => m.CallType.Equals("In"));
+                filteredHistory = filteredHistory.Where(m => m.CallType.Equals("In"));
             }
             else if (historyDirectionFilter == HistoryDirectionFilter.Outgoing)
             {
-                outputIQ = outputIQ.Where(m => m.CallType.Equals("Out"));
+                filteredHistory = filteredHistory.Where(m => m.CallType.Equals("Out"));
             }
 
-            historyBindSrc.DataSource = new SortableBindingList<HistoryDirectoryEntry>(outputIQ.ToList());
+            historyBindSrc.DataSource = new SortableBindingList<HistoryDirectoryEntry>(filteredHistory.ToList());
 
             historyBindSrc.EndEdit();
             SelectFirstActionableGridCell(historyGridView);

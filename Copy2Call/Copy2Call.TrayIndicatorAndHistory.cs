@@ -209,7 +209,7 @@ namespace Copy2Call
                 TopBandButtonTop + (TopBandButtonHeight - TopBandExtensionButtonHeight) / 2,
                 Math.Max(0, x - TopBandExtensionButtonGap),
                 TopBandExtensionButtonHeight);
-            btnSettingsOld.SetBounds(
+            btnSettings.SetBounds(
                 Math.Max(btnHistoryTab.Right, panel12.ClientSize.Width - TopBandOuterPadding - TopBandSettingsButtonWidth),
                 TopBandButtonTop,
                 TopBandSettingsButtonWidth,

@@ -743,10 +743,8 @@ namespace Copy2Call
 				{
 					e.Graphics.FillRectangle(brB, e.Bounds);
 
-					Font fb = new Font(e.Font, FontStyle.Bold);
 					SizeF szb = e.Graphics.MeasureString(tabPages.TabPages[e.Index].Text, e.Font);
 					e.Graphics.DrawString(tabPages.TabPages[e.Index].Text, e.Font, Brushes.Black, e.Bounds.Left + (e.Bounds.Width - szb.Width) / 2, e.Bounds.Top + (e.Bounds.Height - szb.Height) / 2 + 1);
-					fb.Dispose();
 
 
 				}

@@ -235,7 +235,7 @@ namespace Copy2Call
         private System.Windows.Forms.Timer timer1;
         private System.Windows.Forms.Timer timer2;
         private Panel panel4;
-        private Button btnSettingsOld;
+        private Button btnSettings;
         private WebBrowser webBrowser1;
         private Panel panel5;
         private ToolStripLabel toolStripLabel4;
